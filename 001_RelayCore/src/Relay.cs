@@ -15,11 +15,4 @@ namespace RelayCore
         public const string BackendError = "backend_error";
         public const string ModelNotLoaded = "model_not_loaded";
     }
-
-    /// <summary>Which log a line is written to.</summary>
-    public enum LogChannel
-    {
-        Request = 0,
-        System = 1,
-    }
 }

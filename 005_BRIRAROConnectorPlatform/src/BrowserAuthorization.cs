@@ -35,7 +35,7 @@ public sealed class BrowserAuthorization : IDesktopAuthorization
                 // dropped without a reply.
                 var requestLine = await reader.ReadLineAsync(requestCt.Token); var parts = requestLine?.Split(' '); if (parts is not { Length: 3 } || parts[0] != "GET" || parts[1].Length > 8192) continue;
                 var target = new Uri(new Uri(redirectUri), parts[1]); var query = HttpUtility.ParseQueryString(target.Query); var isValid = target.AbsolutePath == "/callback" && query["state"] == expectedState; var code = query["code"]; var error = query["error"];
-                var body = isValid && !string.IsNullOrWhiteSpace(code) ? "Angemeldet. Du kannst dieses Fenster schliessen und zum BRIRARO Connector zurückkehren." : "Diese Anmeldung konnte nicht übernommen werden. Kehre zum BRIRARO Connector zurück.";
+                var body = isValid && !string.IsNullOrWhiteSpace(code) && string.IsNullOrWhiteSpace(error) ? "Angemeldet. Du kannst dieses Fenster schliessen und zum BRIRARO Connector zurückkehren." : "Diese Anmeldung konnte nicht übernommen werden. Kehre zum BRIRARO Connector zurück.";
                 var bodyBytes = Encoding.UTF8.GetBytes(body);
                 var header = Encoding.ASCII.GetBytes($"HTTP/1.1 {(isValid ? "200 OK" : "400 Bad Request")}\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Length: {bodyBytes.Length}\r\nConnection: close\r\n\r\n");
                 await stream.WriteAsync(header, requestCt.Token); await stream.WriteAsync(bodyBytes, requestCt.Token);

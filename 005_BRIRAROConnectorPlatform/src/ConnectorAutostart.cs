@@ -106,7 +106,8 @@ public sealed class ConnectorAutostart : IAutostart
         catch (XmlException) { return false; }
     }
     private static string BuildDesktop(IEnumerable<string> arguments) => "[Desktop Entry]\nType=Application\nName=BRIRARO Connector\nComment=Rechner mit BRIRARO verbinden\n" + DesktopMarker + "\nExec=" + string.Join(" ", arguments.Select(AutostartCommandLine.QuoteDesktop)) + "\nTerminal=false\nStartupNotify=false\n";
-    private static string BuildLaunchAgent(IEnumerable<string> arguments) => new XDocument(new XDeclaration("1.0", "UTF-8", null), new XElement("plist", new XAttribute("version", "1.0"), new XElement("dict",
+    // XDocument.ToString leaves the declaration out, so it is written in front.
+    private static string BuildLaunchAgent(IEnumerable<string> arguments) => "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n" + new XDocument(new XDeclaration("1.0", "UTF-8", null), new XElement("plist", new XAttribute("version", "1.0"), new XElement("dict",
         new XElement("key", "Label"), new XElement("string", LaunchAgentLabel), new XElement("key", "ProgramArguments"), new XElement("array", arguments.Select(a => new XElement("string", a))), new XElement("key", "RunAtLoad"), new XElement("true"), new XElement("key", "LimitLoadToSessionType"), new XElement("string", "Aqua")))).ToString();
     private static void AtomicWrite(string path, string content)
     {

@@ -64,7 +64,7 @@ public sealed record PortableRuntimePackage(string Rid, string FileName, long Si
 
 /// <summary>Snapshot des lokalen Rechenmoduls zum Zeitpunkt der Abfrage.</summary>
 public sealed record PortableRuntimeSnapshot(
-    bool Installed, bool Running, string ModelId, string Detail, int? ProcessId = null);
+    bool Installed, bool Running, string? ModelId, string Detail, int? ProcessId = null);
 
 /// <summary>Ein Hardware-Gerät des Rechenmoduls.</summary>
 public sealed record PortableRuntimeDevice(string Id, string Name, long MemoryMb, long? FreeMb = null);

@@ -15,10 +15,10 @@ public sealed record ConnectorStatus(
     string IconState,
     string Title,
     string Detail,
-    string NextAction,
-    int ActiveJobs,
-    double? Progress,
-    DateTimeOffset? ResumeAt)
+    string NextAction = "",
+    int ActiveJobs = 0,
+    double? Progress = null,
+    DateTimeOffset? ResumeAt = null)
 {
     public string TrayText => $"BRIRARO Connector · {Title} · {Detail}";
 }
@@ -39,11 +39,11 @@ public static class ConnectorStatusPresenter
             detail = "Melde dich an, um deinen Rechner und deine KI-Adresse zu verbinden.";
             action = "Mit TB-Konto anmelden";
         }
-        else if (!string.IsNullOrWhiteSpace(input.Error) || gate.State == GateState.Error)
+        else if (!string.IsNullOrWhiteSpace(input.Error) || gate.State == GateState.Problem)
         {
             icon = "error";
             title = "Problem";
-            detail = input.Error ?? "Das Modell ist noch nicht betriebsbereit.";
+            detail = string.IsNullOrWhiteSpace(input.Error) ? "Das Modell ist noch nicht betriebsbereit." : input.Error;
             action = "Details prüfen";
         }
         else if (!string.IsNullOrWhiteSpace(input.SetupStep))
@@ -60,14 +60,14 @@ public static class ConnectorStatusPresenter
             detail = gate.AcceptNewJobs ? $"{jobs} Auftrag/Aufträge werden verarbeitet." : $"{jobs} Auftrag/Aufträge laufen fertig. Neue Aufträge sind gesperrt: {Reason(gate.Reason)}";
             action = "Aufträge ansehen";
         }
-        else if (gate.State == GateState.Pausing)
+        else if (gate.State == GateState.PausedUserActive)
         {
             icon = "paused";
             title = "Pausiert";
             detail = Reason(gate.Reason);
             action = "Bereitstellen einstellen";
         }
-        else if (gate.State == GateState.Open)
+        else if (gate.State is GateState.ReadyIdle or GateState.AcceptingJob)
         {
             icon = "ready";
             title = "Bereit";
@@ -86,7 +86,7 @@ public static class ConnectorStatusPresenter
         if (!input.SignedIn && jobs > 0) detail += $" {jobs} Auftrag/Aufträge werden vor dem Abmelden noch abgeschlossen.";
         // In the error branch running jobs are otherwise invisible; this sentence states they are
         // not aborted.
-        if (input.SignedIn && gate.State == GateState.Error && jobs > 0) detail += $" {jobs} Auftrag/Aufträge sind noch aktiv. Der Connector bricht sie durch diese Pause nicht ab.";
+        if (input.SignedIn && icon == "error" && jobs > 0) detail += $" {jobs} Auftrag/Aufträge sind noch aktiv. Der Connector bricht sie durch diese Pause nicht ab.";
         return new ConnectorStatus(icon, title, detail, action, jobs,
             input.Progress is { } progress && double.IsFinite(progress) ? Math.Clamp(progress, 0, 1) : null,
             input.ResumeAt);
@@ -94,11 +94,11 @@ public static class ConnectorStatusPresenter
 
     private static string Reason(PauseReason reason) => reason switch
     {
-        PauseReason.UserBusy => "Du benutzt deinen Rechner. Auto gibt ihn nach der Ruhezeit wieder frei.",
-        PauseReason.IdleUnmeasurable => "Die Untätigkeit lässt sich auf diesem System nicht messen.",
-        PauseReason.GpuBusy => "Eine andere Anwendung beansprucht die Hardware.",
-        PauseReason.ModelUnhealthy => "Das Modell ist nicht bereit.",
-        PauseReason.Manual => "Bereitstellen ist ausgeschaltet.",
+        PauseReason.UserActive => "Du benutzt deinen Rechner. Auto gibt ihn nach der Ruhezeit wieder frei.",
+        PauseReason.IdleUnavailable => "Die Untätigkeit lässt sich auf diesem System nicht messen.",
+        PauseReason.ExternalLoad => "Eine andere Anwendung beansprucht die Hardware.",
+        PauseReason.ModelUnavailable => "Das Modell ist nicht bereit.",
+        PauseReason.Disabled => "Bereitstellen ist ausgeschaltet.",
         _ => "Es werden gerade keine neuen Aufträge angenommen.",
     };
 }

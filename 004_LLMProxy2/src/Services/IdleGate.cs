@@ -27,7 +27,7 @@ public sealed class IdleGate
         // External load pauses intake but always lets accepted work finish.
         if (externallyBusy)
             return new GateDecision(false, GateState.PausedUserActive, true, PauseReason.ExternalLoad);
-        if (mode == ProvideMode.OnlyWhenIdle)
+        if (mode == ProvideMode.Auto)
         {
             // Missing, NaN, infinite or negative idle time counts as unknown and pauses intake,
             // never as idle.
@@ -36,7 +36,7 @@ public sealed class IdleGate
             if (idle < idleThresholdSeconds)
                 return new GateDecision(false, GateState.PausedUserActive, true, PauseReason.UserActive);
         }
-        // Modes other than OnlyWhenIdle skip the idle check entirely.
+        // Modes other than Auto skip the idle check entirely.
         return new GateDecision(true, activeJobs > 0 ? GateState.AcceptingJob : GateState.ReadyIdle, true, PauseReason.None);
     }
 }

@@ -1,5 +1,7 @@
 namespace LLMProxy2.Services;
 
+public enum ProvisionOutcome { Skipped, Installed, Failed }
+
 /// <summary>One manifest item's result.</summary>
 public sealed class ProvisionResult {
     public string ModelId = "";

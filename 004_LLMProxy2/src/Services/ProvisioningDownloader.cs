@@ -8,7 +8,13 @@ public enum ProvisionPhase
     Running,
     Extracting,
     Ready,
-    Failed
+    Failed,
+    Checking,
+    Downloading,
+    Retrying,
+    Verifying,
+    Installing,
+    Complete
 }
 
 /// <summary>A progress snapshot for the admin UI / API.

@@ -11,7 +11,7 @@ public sealed class ResumableDownload
     private readonly ProvisioningOptions options;
     private readonly IProgress<ProvisionProgress>? status;
 
-    public ResumableDownload(HttpClient http, ProvisioningOptions options, IProgress<ProvisionProgress>? status)
+    public ResumableDownload(HttpClient http, ProvisioningOptions options, IProgress<ProvisionProgress>? status = null)
     {
         this.http = http; this.options = options; this.status = status;
     }

@@ -128,7 +128,7 @@ public sealed class PortableUpdateApplier : IUpdateApplier
         };
         // A null helper directory is passed because the helper does not exist yet; the helper
         // later validates again with its own base directory.
-        PortableUpdateTransaction.Validate(plan, dataDirectory, helperDirectory: null);
+        PortableUpdateTransaction.Validate(plan, dataDirectory, helperExecutionDirectory: null);
         Directory.CreateDirectory(Path.Combine(dataDirectory, "updates"));
         var staged = false;
         var copied = false;
@@ -315,8 +315,10 @@ public sealed class PortableUpdateApplier : IUpdateApplier
             }
             using (process)
             {
+                // Start times read from two processes differ by about a millisecond on Linux, so
+                // the same process is recognised within one second.
                 if (process.HasExited ||
-                    process.StartTime.ToUniversalTime().Ticks != processStartUtcTicks)
+                    Math.Abs(process.StartTime.ToUniversalTime().Ticks - processStartUtcTicks) > TimeSpan.TicksPerSecond)
                     return;
                 if (processId == Environment.ProcessId)
                     throw new InvalidDataException("Der portable Helfer darf nicht auf sich selbst warten.");
@@ -380,3 +382,6 @@ public sealed class PortableUpdateApplier : IUpdateApplier
         public void Dispose() => process.Dispose();
     }
 }
+
+/// <summary>A staged update with the helper copy that will swap it in.</summary>
+public sealed record PreparedPortableUpdate(string ManifestPath, string HelperExecutable, PortableUpdatePlan Plan);
