@@ -330,7 +330,7 @@ public sealed class PortableUpdateApplier : IUpdateApplier
             }
         }
 
-        public IPortableUpdateProcess Start(string executable, string readyPath)
+        public IPortableUpdateProcess Start(string executable, string? readyPath)
         {
             var start = new ProcessStartInfo(executable)
             {

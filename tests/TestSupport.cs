@@ -1,0 +1,82 @@
+using System.IO.Compression;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Tests;
+
+/// <summary>A temporary folder that is removed with the test.</summary>
+public sealed class TempDir : IDisposable
+{
+    public string Path { get; } = Directory.CreateTempSubdirectory("briraro-test-").FullName;
+    public string Combine(params string[] parts) => System.IO.Path.Combine([Path, .. parts]);
+    public void Dispose() { try { Directory.Delete(Path, true); } catch (IOException) { } }
+}
+
+/// <summary>
+/// Serves fixed bodies by URL in memory, with byte ranges and a strong ETag, so the download code
+/// runs its resume path without a server.
+/// </summary>
+public sealed class FileServer : HttpMessageHandler
+{
+    public Dictionary<string, byte[]> Files { get; } = new();
+    public List<HttpRequestMessage> Requests { get; } = new();
+
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    {
+        Requests.Add(request);
+        if (!Files.TryGetValue(request.RequestUri!.AbsoluteUri, out var body)) return Task.FromResult(new HttpResponseMessage(HttpStatusCode.NotFound));
+        var response = new HttpResponseMessage(HttpStatusCode.OK);
+        response.Headers.ETag = new System.Net.Http.Headers.EntityTagHeaderValue("\"" + Convert.ToHexString(SHA256.HashData(body))[..16] + "\"");
+        if (request.Headers.Range?.Ranges.FirstOrDefault()?.From is long from)
+        {
+            response.StatusCode = HttpStatusCode.PartialContent;
+            response.Content = new ByteArrayContent(body[(int)from..]);
+            response.Content.Headers.ContentRange = new(from, body.Length - 1, body.Length);
+        }
+        else response.Content = new ByteArrayContent(body);
+        return Task.FromResult(response);
+    }
+
+    public static string Sha256(byte[] data) => Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
+}
+
+public static class Packages
+{
+    /// <summary>The files a self-contained linux-x64 publish must hold, with an x86-64 ELF header on the executable.</summary>
+    public static Dictionary<string, byte[]> PortableFiles(string version, string? updateMode = "portable")
+    {
+        var elf = new byte[64];
+        new byte[] { 0x7F, (byte)'E', (byte)'L', (byte)'F', 2, 1 }.CopyTo(elf, 0);
+        elf[18] = 0x3E;
+        var files = new Dictionary<string, byte[]>
+        {
+            ["briraro-package.json"] = Encoding.UTF8.GetBytes($"{{\"product\":\"briraro-connector\",\"platform\":\"linux-x64\",\"version\":\"{version}\",\"updateMode\":\"{updateMode}\"}}"),
+            ["BRIRARO.Connector"] = elf,
+        };
+        foreach (var name in new[] { "BRIRARO.Connector.dll", "BRIRARO.Connector.deps.json", "BRIRARO.Connector.runtimeconfig.json", "System.Private.CoreLib.dll", "libhostfxr.so", "libhostpolicy.so", "libcoreclr.so" })
+            files[name] = [1];
+        return files;
+    }
+
+    public static void WriteFolder(string dir, Dictionary<string, byte[]> files)
+    {
+        Directory.CreateDirectory(dir);
+        foreach (var (name, data) in files) File.WriteAllBytes(System.IO.Path.Combine(dir, name), data);
+    }
+
+    /// <summary>A ZIP of the files with Unix modes (0755 for the executable) and its .sha256 sidecar.</summary>
+    public static string WriteZip(string path, Dictionary<string, byte[]> files)
+    {
+        using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            foreach (var (name, data) in files)
+            {
+                var entry = zip.CreateEntry(name);
+                entry.ExternalAttributes = (name == "BRIRARO.Connector" ? 0x81ED : 0x81A4) << 16;
+                using var stream = entry.Open();
+                stream.Write(data);
+            }
+        File.WriteAllText(path + ".sha256", FileServer.Sha256(File.ReadAllBytes(path)));
+        return path;
+    }
+}
