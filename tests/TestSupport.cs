@@ -13,6 +13,29 @@ public sealed class TempDir : IDisposable
     public void Dispose() { try { Directory.Delete(Path, true); } catch (IOException) { } }
 }
 
+/// <summary>The fleet stand-in on a free loopback port, and the paths of the other stand-ins.</summary>
+public sealed class FleetHost : IAsyncDisposable
+{
+    private readonly Microsoft.AspNetCore.Builder.WebApplication _app = Fleet.FleetStandIn.Create("http://127.0.0.1:0");
+    public Uri Base { get; }
+
+    public FleetHost()
+    {
+        _app.StartAsync().GetAwaiter().GetResult();
+        Base = new Uri(_app.Urls.First() + "/");
+    }
+
+    public static string Repo { get; } = FindRepo();
+    private static string FindRepo()
+    {
+        var dir = AppContext.BaseDirectory;
+        while (!File.Exists(System.IO.Path.Combine(dir, "BRIRARO.slnx"))) dir = System.IO.Path.GetDirectoryName(dir)!;
+        return dir;
+    }
+
+    public ValueTask DisposeAsync() => _app.DisposeAsync();
+}
+
 /// <summary>
 /// Serves fixed bodies by URL in memory, with byte ranges and a strong ETag, so the download code
 /// runs its resume path without a server.

@@ -13,7 +13,7 @@ public class PlatformTests
     {
         using var dir = new TempDir();
         using var first = new ConnectorInstance(dir.Path);
-        var woken = new TaskCompletionSource();
+        var woken = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         first.OpenRequested += () => woken.TrySetResult();
         using var second = new ConnectorInstance(dir.Path);
         Assert.True(first.IsPrimary);

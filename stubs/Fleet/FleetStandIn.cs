@@ -1,0 +1,184 @@
+using System.Collections.Concurrent;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using LLMProxy2.Models;
+using RelayCore;
+
+namespace Fleet;
+
+public static class FleetStandIn
+{
+    private sealed record User(string Ref, string Email, string Name, string Key)
+    {
+        public long Points;
+        public long TotalTokens;
+    }
+
+    private sealed record Session(string Token, string NodeId, User User, string Secret);
+
+    private sealed record Pending(ProxyJobDto Job, TaskCompletionSource<ProxyJobResponseDto> Answer);
+
+    /// <summary>Builds the stand-in on the given address; the model file it serves is made from a fixed seed.</summary>
+    public static WebApplication Create(string url)
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls(url);
+        builder.Logging.ClearProviders();
+        var app = builder.Build();
+        var json = new JsonSerializerOptions(JsonSerializerDefaults.Web);
+        var user = new User("u_" + Hex(4), "mia@fleet.example", "Mia Muster", "sk-" + Hex(16));
+        var users = new[] { user };
+        var codes = new ConcurrentDictionary<string, (User User, string RedirectUri)>();
+        var enrollCodes = new ConcurrentDictionary<string, User>();
+        var sessions = new ConcurrentDictionary<string, Session>();
+        var jobs = new ConcurrentQueue<Pending>();
+        var waiting = new ConcurrentDictionary<string, Pending>();
+        var economy = A78EconomyConfig.Defaults();
+        var model = ModelBytes();
+
+        string Base(HttpContext c) => $"{c.Request.Scheme}://{c.Request.Host}/";
+        object SessionJson(HttpContext c, Session s) => new
+        {
+            token = s.Token,
+            nodeId = s.NodeId,
+            account = new
+            {
+                active = true, userRef = s.User.Ref, email = s.User.Email, name = s.User.Name,
+                address = new { baseUrl = Base(c) + "v1", key = s.User.Key, models = new[] { "auto:chat", "auto:code" }, titleHeader = "X-Title" },
+                node = new { relayUrl = Base(c) + "relay/", tenant = "briraro", secret = s.Secret },
+                economy = new { enabled = true },
+            },
+        };
+        Session Add(User u)
+        {
+            var s = new Session(Hex(24), "node-" + Hex(6), u, Hex(24));
+            sessions[s.Token] = s;
+            return s;
+        }
+        Session? Bearer(HttpContext c) =>
+            c.Request.Headers.Authorization.ToString() is { } h && h.StartsWith("Bearer ") && sessions.TryGetValue(h[7..], out var s) ? s : null;
+        Session? Node(HttpContext c) =>
+            c.Request.Headers.Authorization.ToString() is { } h && h.StartsWith("Bearer ") ? sessions.Values.FirstOrDefault(s => s.Secret == h[7..]) : null;
+
+        // Account server: the browser lands here, the user is signed in and sent back with a code.
+        app.MapGet("/account/authorize", (HttpContext c, string state, string redirect_uri) =>
+        {
+            var code = Hex(12);
+            codes[code] = (user, redirect_uri);
+            return Results.Redirect($"{redirect_uri}?state={Uri.EscapeDataString(state)}&code={code}");
+        });
+        app.MapPost("/account/token", (HttpContext c, JsonObject body) =>
+            codes.TryRemove(body["code"]?.GetValue<string>() ?? "", out var issued) && issued.RedirectUri == body["redirectUri"]?.GetValue<string>()
+                ? Results.Json(SessionJson(c, Add(issued.User)), json)
+                : Results.BadRequest());
+        // The website's enrolment: a code the user types into the program instead of the browser sign-in.
+        app.MapPost("/account/enroll-code", () =>
+        {
+            var code = string.Join("-", Enumerable.Range(0, 4).Select(_ => Hex(2).ToUpperInvariant()));
+            enrollCodes[code] = user;
+            return Results.Json(new { code }, json);
+        });
+        app.MapPost("/api/redeem", (HttpContext c, JsonObject body) =>
+            enrollCodes.TryRemove((body["code"]?.GetValue<string>() ?? "").ToUpperInvariant(), out var owner)
+                ? Results.Json(SessionJson(c, Add(owner)), json)
+                : Results.NotFound());
+        app.MapGet("/api/session", (HttpContext c) => Bearer(c) is { } s ? Results.Json(SessionJson(c, s), json) : Results.Unauthorized());
+        app.MapGet("/api/stats", (HttpContext c) => Bearer(c) is { } s
+            ? Results.Json(new { points = Interlocked.Read(ref s.User.Points), totalTokens = Interlocked.Read(ref s.User.TotalTokens) }, json)
+            : Results.Unauthorized());
+
+        // Catalogue and model download (ranges served, so the download can resume).
+        app.MapGet("/api/catalog", (HttpContext c) => Results.Json(new
+        {
+            models = new[]
+            {
+                new ManifestModel
+                {
+                    Id = "tiny-chat-1", DisplayName = "Tiny Chat 1 · Testmodell", Format = "gguf", Url = Base(c) + "downloads/models/tiny-chat-1.gguf",
+                    SizeBytes = model.Length, Sha256 = Convert.ToHexString(SHA256.HashData(model)).ToLowerInvariant(), Target = "tiny-chat-1.gguf",
+                },
+            },
+        }, json));
+        app.MapGet("/downloads/models/tiny-chat-1.gguf", () => Results.Bytes(model, "application/octet-stream", enableRangeProcessing: true));
+
+        // Relay: a client's request waits until a node has polled it and posted the answer.
+        app.MapPost("/v1/chat/completions", async (HttpContext c) =>
+        {
+            var key = c.Request.Headers.Authorization.ToString().Replace("Bearer ", "");
+            if (users.FirstOrDefault(u => u.Key == key) is not { } client) return Results.Unauthorized();
+            var body = await new StreamReader(c.Request.Body).ReadToEndAsync();
+            var job = new Pending(new ProxyJobDto
+            {
+                clientId = client.Ref, requestId = Guid.NewGuid().ToString("N"), method = "POST", path = "/v1/chat/completions",
+                headers = new() { ["Content-Type"] = "application/json" }, body = body, clientIP = c.Connection.RemoteIpAddress?.ToString() ?? "",
+            }, new TaskCompletionSource<ProxyJobResponseDto>(TaskCreationOptions.RunContinuationsAsynchronously));
+            waiting[job.Job.requestId] = job;
+            jobs.Enqueue(job);
+            try
+            {
+                var answer = await job.Answer.Task.WaitAsync(TimeSpan.FromSeconds(120), c.RequestAborted);
+                return Results.Text(answer.body, answer.headers.GetValueOrDefault("Content-Type", "application/json"), Encoding.UTF8, answer.statusCode);
+            }
+            catch (TimeoutException)
+            {
+                return Results.Json(new { error = new { message = "Kein Rechner der Flotte hat den Auftrag übernommen." } }, json, statusCode: 503);
+            }
+            finally { waiting.TryRemove(job.Job.requestId, out _); }
+        });
+        app.MapGet("/relay/poll", async (HttpContext c) =>
+        {
+            if (Node(c) is null) return Results.Unauthorized();
+            // Long poll: up to five seconds for a job that no other node took.
+            for (var i = 0; i < 50 && !c.RequestAborted.IsCancellationRequested; i++)
+            {
+                while (jobs.TryDequeue(out var next))
+                    if (waiting.ContainsKey(next.Job.requestId)) return Results.Json(next.Job);
+                await Task.Delay(100);
+            }
+            return Results.NoContent();
+        });
+        app.MapPost("/relay/result", async (HttpContext c) =>
+        {
+            if (Node(c) is not { } node) return Results.Unauthorized();
+            var answer = await c.Request.ReadFromJsonAsync<ProxyJobResponseDto>();
+            if (answer is null || !waiting.TryGetValue(answer.requestId, out var job)) return Results.NotFound();
+            if (answer.statusCode is >= 200 and < 300 && Tokens(answer.body) is var tokens and > 0)
+            {
+                // The node's owner earns points for the tokens its computer served.
+                Interlocked.Add(ref node.User.Points, A78Economy.Earn(economy, (int)tokens, "auto:chat", economy.ReliabilityStart));
+                Interlocked.Add(ref node.User.TotalTokens, tokens);
+            }
+            job.Answer.TrySetResult(answer);
+            return Results.Ok();
+        });
+        return app;
+    }
+
+    /// <summary>usage.total_tokens of a plain answer, or of the last streamed chunk that carries usage.</summary>
+    private static long Tokens(string body)
+    {
+        long total = 0;
+        foreach (var line in body.Split('\n').Select(l => l.StartsWith("data:") ? l[5..].Trim() : l.Trim()).Where(l => l.StartsWith('{')))
+        {
+            try
+            {
+                if (JsonNode.Parse(line)?["usage"]?["total_tokens"]?.GetValue<long>() is { } t) total = t;
+            }
+            catch (JsonException) { }
+        }
+        return total;
+    }
+
+    private static string Hex(int bytes) => Convert.ToHexString(RandomNumberGenerator.GetBytes(bytes)).ToLowerInvariant();
+
+    /// <summary>A small GGUF-headed file; the module stand-in only needs it to exist.</summary>
+    private static byte[] ModelBytes()
+    {
+        var data = new byte[2 * 1024 * 1024];
+        new Random(1234).NextBytes(data);
+        "GGUF"u8.CopyTo(data);
+        return data;
+    }
+}
