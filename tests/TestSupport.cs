@@ -34,6 +34,16 @@ public sealed class FleetHost : IAsyncDisposable
     }
 
     public ValueTask DisposeAsync() => _app.DisposeAsync();
+
+    /// <summary>Places the llama-server stand-in where the runtime finds an installed module.</summary>
+    public static void InstallModule(string dataDir)
+    {
+        var dir = System.IO.Path.Combine(dataDir, "modules", "llama-b12359");
+        Directory.CreateDirectory(dir);
+        var script = System.IO.Path.Combine(dir, "llama-server");
+        File.WriteAllText(script, $"#!/bin/sh\nexec dotnet \"{System.IO.Path.Combine(AppContext.BaseDirectory, "LlamaServer.dll")}\" \"$@\"\n");
+        File.SetUnixFileMode(script, (UnixFileMode)0b111_101_101);
+    }
 }
 
 /// <summary>
