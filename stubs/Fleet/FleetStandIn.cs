@@ -37,6 +37,7 @@ public static class FleetStandIn
         var waiting = new ConcurrentDictionary<string, Pending>();
         var economy = A78EconomyConfig.Defaults();
         var model = ModelBytes();
+        var lastPoll = DateTime.MinValue;
 
         string Base(HttpContext c) => $"{c.Request.Scheme}://{c.Request.Host}/";
         object SessionJson(HttpContext c, Session s) => new
@@ -108,6 +109,8 @@ public static class FleetStandIn
         {
             var key = c.Request.Headers.Authorization.ToString().Replace("Bearer ", "");
             if (users.FirstOrDefault(u => u.Key == key) is not { } client) return Results.Unauthorized();
+            // No node checked in lately: nobody could take the job.
+            if (DateTime.UtcNow - lastPoll > TimeSpan.FromSeconds(15)) return NoNode();
             var body = await new StreamReader(c.Request.Body).ReadToEndAsync();
             var job = new Pending(new ProxyJobDto
             {
@@ -123,13 +126,16 @@ public static class FleetStandIn
             }
             catch (TimeoutException)
             {
-                return Results.Json(new { error = new { message = "Kein Rechner der Flotte hat den Auftrag übernommen." } }, json, statusCode: 503);
+                return NoNode();
             }
             finally { waiting.TryRemove(job.Job.requestId, out _); }
         });
         app.MapGet("/relay/poll", async (HttpContext c) =>
         {
             if (Node(c) is null) return Results.Unauthorized();
+            lastPoll = DateTime.UtcNow;
+            // A node whose gate is closed only checks in.
+            if (c.Request.Query["accept"] == "0") return Results.NoContent();
             // Long poll: up to five seconds for a job that no other node took.
             for (var i = 0; i < 50 && !c.RequestAborted.IsCancellationRequested; i++)
             {
@@ -154,6 +160,8 @@ public static class FleetStandIn
             return Results.Ok();
         });
         return app;
+
+        IResult NoNode() => Results.Json(new { error = new { message = "Kein Rechner der Flotte hat den Auftrag übernommen." } }, json, statusCode: 503);
     }
 
     /// <summary>usage.total_tokens of a plain answer, or of the last streamed chunk that carries usage.</summary>

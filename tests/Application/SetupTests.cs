@@ -31,8 +31,9 @@ public class SetupTests
         var result = await setup.InstallAsync(model, folder, new Progress<ProvisionProgress>(p => phases.Add(p.Phase)), null, CancellationToken.None);
         Assert.Equal(ProvisionOutcome.Installed, result.Outcome);
         Assert.True(SetupService.IsInstalled(model, folder));
-        setup.SavePreferences(new SetupPreferences(model.Id, folder));
-        Assert.Equal(new SetupPreferences(model.Id, folder), new SetupService(http, dir.Path).LoadPreferences());
+        var chosen = new SetupPreferences(model.Id, folder, SetupService.ModelFile(model, folder));
+        setup.SavePreferences(chosen);
+        Assert.Equal(chosen, new SetupService(http, dir.Path).LoadPreferences());
         Assert.Equal(ProvisionOutcome.Skipped, (await setup.InstallAsync(model, folder, null, null, CancellationToken.None)).Outcome);
 
         FleetHost.InstallModule(dir.Path);

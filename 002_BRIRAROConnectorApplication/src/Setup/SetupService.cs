@@ -6,8 +6,8 @@ using LLMProxy2.Services;
 
 namespace BRIRARO.Connector.Application.Setup;
 
-/// <summary>What the setup chose: the model and the folder it lives in (setup.json).</summary>
-public sealed record SetupPreferences(string ModelId, string ModelsDirectory);
+/// <summary>What the setup chose: the model, the folder it lives in and the file the module loads (setup.json).</summary>
+public sealed record SetupPreferences(string ModelId, string ModelsDirectory, string ModelFile);
 
 public sealed record ModelManifest(List<ManifestModel> Models);
 
