@@ -1,6 +1,7 @@
 using BRIRARO.Connector.Platform;
 using BRIRARO.Connector;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Themes.Fluent;
 using System;

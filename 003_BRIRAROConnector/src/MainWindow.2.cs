@@ -43,7 +43,7 @@ public sealed partial class MainWindow : Window, IDisposable
     private readonly Border _problem;
     private readonly TextBlock _problemText;
     private readonly List<TranscriptRecord> _recentJobs = [];
-    private readonly int _jobsCapacity = 5;
+    private int _jobsCapacity = 5;
     private readonly ConnectorTelemetryService _source = new();
     private readonly TelemetrySampler _telemetry;
     private readonly ConnectorPaths _paths;
@@ -92,7 +92,7 @@ public sealed partial class MainWindow : Window, IDisposable
     private readonly TextBlock _updateInfo = Ui.Text("Noch nicht geprüft.", 11, Ui.Faint, wrap: true);
     private readonly ContentControl _body;
     private readonly Border _statePill;
-    private readonly Avalonia.Controls.Shapes.Ellipse _stateDot;
+    private readonly Border _stateDot;
     private readonly TextBlock _stateText;
     private readonly Border _diagnosePill;
     private readonly Button _updateBadge;

@@ -30,7 +30,7 @@ public sealed partial class MainWindow : Window, IDisposable
         try
         {
             Directory.CreateDirectory(_paths.DataDir);
-            File.WriteAllText(DiagnosticsPath, JsonSerializer.Serialize(new ValueEnvelope<bool>(_promptLogging)));
+            File.WriteAllText(DiagnosticsPath, JsonSerializer.Serialize(new { promptLogging = _promptLogging }));
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {

@@ -185,8 +185,8 @@ public sealed partial class MainWindow : Window, IDisposable
 		// 1_073_741_824 is 2^30, so 48 GB becomes 51,539,607,552 bytes.
 		var info = new PreviewDriveInfo(name, freeGb * 1_073_741_824L, totalGb * 1_073_741_824L);
 		// The required size matches _model.SizeBytes set in ShowPreview. Drives whose name starts
-		// with "E" are shown as secondary media.
-		return DriveCardView(info.Name, info.Free, info.Total, 22_600_000_000L, selected, _modelDirectory, info.Name.StartsWith("E") ? StorageMedia.Secondary : StorageMedia.Primary, null);
+		// with "E" are shown as spinning disks.
+		return DriveCardView(info.Name, info.Free, info.Total, 22_600_000_000L, selected, _modelDirectory, info.Name.StartsWith("E") ? StorageMedia.Spinning : StorageMedia.Solid, null);
 	}
 
 	private void BuildShell()

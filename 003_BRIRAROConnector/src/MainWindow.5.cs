@@ -18,8 +18,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using BRIRARO.Connector.Application;
 using BRIRARO.Connector.Application.Accounts;
-using BRIRARO.Connector.Application.Diagnostics;
-using BRIRARO.Connector.Application.Activity;
 using BRIRARO.Connector.Application.Setup;
 using BRIRARO.Connector.Application.Status;
 using BRIRARO.Connector.Application.Runtime;
@@ -27,7 +25,6 @@ using BRIRARO.Connector.Application.Updates;
 using BRIRARO.Connector.Controls;
 using BRIRARO.Connector.Platform;
 using BRIRARO.Connector.Platform.Updates;
-using BackendConnection.Hardware;
 using LLMProxy2;
 using LLMProxy2.Abstractions;
 using LLMProxy2.Models;
@@ -97,10 +94,10 @@ public sealed partial class MainWindow : Window, IDisposable
 
         var decision = _workerHost.Decision;
         var snapshot = ConnectorStatusPresenter.Present(new ConnectorStatusInput(
-            WorkerStarted: true,
-            Decision: decision,
+            SignedIn: true,
+            Gate: decision,
             ActiveJobs: _workerHost.ActiveJobs,
-            Problem: decision.State == GateState.Backoff ? _workerHost.ProblemDescription : null));
+            Error: decision.State == GateState.Backoff ? _workerHost.ProblemDescription : null));
 
         // Ein Dienst, der sichtbar nicht mehr erreicht, schweigt gern —
         // das Fenster sagt es, solange die Sorge berechtigt ist.
@@ -158,10 +155,10 @@ public sealed partial class MainWindow : Window, IDisposable
         }
 
         // Mode buttons count as active while the worker runs, or in preview only when a model and
-        // an account exist; the preview always highlights the Quiet mode.
+        // an account exist; the preview always highlights the Auto mode.
         var provisioning = _workerHost.Started || _previewState is not null && _modelReady && SignedIn;
         ((Control)_modeSwitch.Parent!).IsVisible = SignedIn && _modelReady && !_wizardPinned;
-        var active = _previewState is not null ? ProvideMode.Quiet : _workerHost.Mode;
+        var active = _previewState is not null ? ProvideMode.Auto : _workerHost.Mode;
         for (var i = 0; i < _modeButtons.Length; i++)
         {
             var isActive = provisioning && (int)active == ModeIndex(i);
@@ -199,13 +196,13 @@ public sealed partial class MainWindow : Window, IDisposable
 
     /// <summary>
     /// Button positions map to modes explicitly, so the button order does not have to match the
-    /// enum values; any index from 2 up means Full.
+    /// enum values; any index from 2 up means Off.
     /// </summary>
     private static int ModeIndex(int button) => button switch
     {
-        0 => (int)ProvideMode.Quiet,
-        1 => (int)ProvideMode.Demand,
-        _ => (int)ProvideMode.Full,
+        0 => (int)ProvideMode.Auto,
+        1 => (int)ProvideMode.On,
+        _ => (int)ProvideMode.Off,
     };
 
     private static string Initials(string? name)

@@ -1,7 +1,5 @@
 using BRIRARO.Connector.Application;
-using BRIRARO.Connector.Application.Account;
 using BRIRARO.Connector.Application.Setup;
-using BRIRARO.Connector.Application.Tunnels;
 using BRIRARO.Connector.Application.Updates;
 using BRIRARO.Connector.Platform;
 using Avalonia;
@@ -14,7 +12,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using System.Net.Http;
 using LLMProxy2.Models;
-using LLMProxy2.WorkerCore;
 
 namespace BRIRARO.Connector;
 

@@ -6,8 +6,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using BRIRARO.Connector.Application.Accounts;
-using BRIRARO.Connector.Application.Diagnostics;
-using BRIRARO.Connector.Application.Models;
 using BRIRARO.Connector.Application.Runtime;
 using BRIRARO.Connector.Application.Status;
 using BRIRARO.Connector.Controls;
@@ -100,7 +98,7 @@ public sealed partial class MainWindow : Window, IDisposable
 
         var retry = Ui.Button("Erneut versuchen");
         // Retry reuses the automatic start path.
-        retry.Click += async (_, _) => await StartFleetAsync(automatic: true);
+        retry.Click += async (_, _) => await StartFleetAsync(userInitiated: false);
         var setup = Ui.Button("Einrichtung prüfen");
         setup.Click += (_, _) =>
         {

@@ -9,11 +9,11 @@ using LLMProxy2.Services;
 
 namespace Tests.Application;
 
-/// <summary>Tests that run the compute module share its fixed port, so they never run side by side.</summary>
-[CollectionDefinition("Module", DisableParallelization = true)]
+/// <summary>Tests that share the compute module's fixed port or the process environment never run side by side.</summary>
+[CollectionDefinition("Serial", DisableParallelization = true)]
 public class ModuleCollection;
 
-[Collection("Module")]
+[Collection("Serial")]
 public class SetupTests
 {
     [Fact]

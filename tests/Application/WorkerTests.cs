@@ -10,7 +10,7 @@ using LLMProxy2.Models;
 
 namespace Tests.Application;
 
-[Collection("Module")]
+[Collection("Serial")]
 public class WorkerTests
 {
     private sealed class Machine : IHardwareInfo, IIdleProbe

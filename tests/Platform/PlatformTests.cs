@@ -6,6 +6,7 @@ using BRIRARO.Connector.Platform.Updates;
 
 namespace Tests.Platform;
 
+[Collection("Serial")]
 public class PlatformTests
 {
     [Fact]

@@ -24,7 +24,7 @@ public sealed record ConnectorStats(long Points, long TotalTokens);
 /// </summary>
 public sealed record ConnectorEndpoints(Uri Api, Uri Account, Uri Web)
 {
-    public static ConnectorEndpoints Production { get; } = For(Environment.GetEnvironmentVariable("BRIRARO_FLEET_URL") is { Length: > 0 } fleet
+    public static ConnectorEndpoints Production => For(Environment.GetEnvironmentVariable("BRIRARO_FLEET_URL") is { Length: > 0 } fleet
         ? new Uri(fleet.TrimEnd('/') + "/")
         : new Uri("https://fleet.example/"));
 

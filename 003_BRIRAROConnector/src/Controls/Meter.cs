@@ -22,11 +22,11 @@ internal sealed class Meter : Grid
         ColumnDefinitions = new ColumnDefinitions("*,Auto");
         RowDefinitions = new RowDefinitions("Auto,Auto");
 
-        _label = new TextBlock { Text = label, FontSize = 11, Foreground = Theme.Soft,
+        _label = new TextBlock { Text = label, FontSize = 11, Foreground = Ui.Soft,
             TextTrimming = TextTrimming.CharacterEllipsis };
         Children.Add(_label);
 
-        _value = new TextBlock { FontSize = 11, Foreground = Theme.Soft, FontFamily = Theme.Mono,
+        _value = new TextBlock { FontSize = 11, Foreground = Ui.Soft, FontFamily = Ui.Mono,
             HorizontalAlignment = HorizontalAlignment.Right };
         Grid.SetColumn(_value, 1);
         Children.Add(_value);
@@ -57,11 +57,11 @@ internal sealed class Meter : Grid
         public override void Render(DrawingContext context)
         {
             var bounds = new Rect(Bounds.Size);
-            context.DrawRectangle(Theme.Deep, null, bounds, 3, 3);
+            context.DrawRectangle(Ui.Deep, null, bounds, 3, 3);
             // A bar with a value above zero is drawn at least 3 px wide, so it matches the corner
             // radius and stays visible; for example 1 % of 200 px would be 2 px and becomes 3.
             if (Unknown || Fraction <= 0) return;
-            context.DrawRectangle(Theme.Gradient(), null,
+            context.DrawRectangle(Ui.Gradient(), null,
                 new Rect(0, 0, Math.Max(3, bounds.Width * Fraction), bounds.Height), 3, 3);
         }
     }

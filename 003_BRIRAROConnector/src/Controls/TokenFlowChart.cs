@@ -74,7 +74,7 @@ internal sealed class TokenFlowChart : Control
             for (int i = 1; i < _values.Length; i++) ctx.LineTo(new Point(i * step, Y(_values[i])));
             ctx.EndFigure(false);
         }
-        context.DrawGeometry(null, new Pen(Theme.Gradient(), 2.2), line);
+        context.DrawGeometry(null, new Pen(Ui.Gradient(), 2.2), line);
 
         // The dot is at w - 3 rather than w so that its 3.5 px radius stays mostly inside the
         // bounds; a last value of 0 shows no dot.

@@ -9,7 +9,7 @@ namespace BRIRARO.Connector.Controls;
 /// Gemeinsame Oberfläche: Palette, Typografie, Karten, Knöpfe. Der Verlauf
 /// Blau → Violett dient als Akzentlinie/Fill; Zahlen in Monospace.
 /// </summary>
-internal static class Theme
+internal static class Ui
 {
     public static readonly IBrush Window = Brush.Parse("#0B1420");
     public static readonly IBrush Bar = Brush.Parse("#0E1A28");
