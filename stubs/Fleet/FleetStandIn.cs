@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -25,6 +26,9 @@ public static class FleetStandIn
     {
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls(url);
+        // HTTPS with a certificate made here; its PEM goes where FLEET_CERT says, so a run can trust it through SSL_CERT_FILE.
+        if (url.StartsWith("https:", StringComparison.Ordinal))
+            builder.WebHost.UseKestrelHttpsConfiguration().ConfigureKestrel(k => k.ConfigureHttpsDefaults(h => h.ServerCertificate = Certificate()));
         builder.Logging.ClearProviders();
         var app = builder.Build();
         var json = new JsonSerializerOptions(JsonSerializerDefaults.Web);
@@ -159,6 +163,23 @@ public static class FleetStandIn
             job.Answer.TrySetResult(answer);
             return Results.Ok();
         });
+        // Update feed and packages: the newest briraro-connector-<version>-linux-x64.zip in FLEET_UPDATES.
+        var updates = Environment.GetEnvironmentVariable("FLEET_UPDATES");
+        app.MapGet("/downloads/connector/feed.json", () =>
+        {
+            if (updates is null) return Results.NotFound();
+            var newest = Directory.EnumerateFiles(updates, "briraro-connector-*-linux-x64.zip")
+                .Select(f => (File: f, Version: Version.Parse(Path.GetFileName(f)["briraro-connector-".Length..^"-linux-x64.zip".Length])))
+                .OrderByDescending(p => p.Version).FirstOrDefault();
+            if (newest.File is not { } file) return Results.NotFound();
+            using var stream = File.OpenRead(file);
+            var update = new { url = Path.GetFileName(file), file = Path.GetFileName(file), sha256 = Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant(), sizeBytes = new FileInfo(file).Length };
+            return Results.Json(new { product = "briraro-connector", version = newest.Version.ToString(), platforms = new Dictionary<string, object> { ["linux-x64"] = new { update } } });
+        });
+        app.MapGet("/downloads/connector/{file}", (string file) =>
+            updates is not null && File.Exists(Path.Combine(updates, Path.GetFileName(file)))
+                ? Results.File(Path.Combine(updates, Path.GetFileName(file)), "application/zip", enableRangeProcessing: true)
+                : Results.NotFound());
         return app;
 
         IResult NoNode() => Results.Json(new { error = new { message = "Kein Rechner der Flotte hat den Auftrag übernommen." } }, json, statusCode: 503);
@@ -177,6 +198,19 @@ public static class FleetStandIn
             catch (JsonException) { }
         }
         return total;
+    }
+
+    private static X509Certificate2 Certificate()
+    {
+        using var key = RSA.Create(2048);
+        var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new SubjectAlternativeNameBuilder();
+        names.AddIpAddress(System.Net.IPAddress.Loopback);
+        names.AddDnsName("localhost");
+        request.CertificateExtensions.Add(names.Build());
+        using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+        if (Environment.GetEnvironmentVariable("FLEET_CERT") is { Length: > 0 } pem) File.WriteAllText(pem, certificate.ExportCertificatePem());
+        return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pkcs12), null);
     }
 
     private static string Hex(int bytes) => Convert.ToHexString(RandomNumberGenerator.GetBytes(bytes)).ToLowerInvariant();

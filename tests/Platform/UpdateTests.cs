@@ -165,4 +165,26 @@ public class UpdateTests
         using var helper = typeof(WindowsUpdateApplier).Assembly.GetManifestResourceStream("BRIRARO.Connector.Platform.Updates.apply-update.ps1");
         Assert.Contains("--update-ready=", new StreamReader(helper!).ReadToEnd());
     }
+
+    [Fact]
+    public async Task ApplierStagesTheUpdateBesideAHelperCopy()
+    {
+        using var dir = new TempDir();
+        var install = dir.Combine("apps", "connector");
+        Packages.WriteFolder(install, Packages.PortableFiles("0.4.1"));
+        var zip = Packages.WriteZip(dir.Combine("c.zip"), Packages.PortableFiles("0.4.2"));
+        var prepared = await new PortableUpdateApplier(dir.Combine("data")).PrepareAsync(zip, install, "linux-x64", CancellationToken.None);
+
+        // The helper runs from its own copy of the current payload, so it can replace the install folder.
+        Assert.Equal(PortableUpdateTransaction.Sibling(prepared.Plan, "helper"), Path.GetDirectoryName(prepared.HelperExecutable));
+        Assert.Contains("\"0.4.1\"", File.ReadAllText(Path.Combine(prepared.Plan.HelperDirectory, "briraro-package.json")));
+        Assert.Contains("\"0.4.2\"", File.ReadAllText(Path.Combine(prepared.Plan.StageDirectory, "briraro-package.json")));
+        var plan = System.Text.Json.JsonSerializer.Deserialize<PortableUpdatePlan>(File.ReadAllText(prepared.ManifestPath))!;
+        Assert.Equal((Environment.ProcessId, install), (plan.ProcessId, plan.InstallDirectory));
+
+        // The same version again is no update; it leaves nothing beside the first attempt's stage and helper.
+        var same = Packages.WriteZip(dir.Combine("d.zip"), Packages.PortableFiles("0.4.1"));
+        await Assert.ThrowsAsync<InvalidDataException>(() => new PortableUpdateApplier(dir.Combine("data")).PrepareAsync(same, install, "linux-x64", CancellationToken.None));
+        Assert.Equal(3, Directory.GetDirectories(dir.Combine("apps")).Length);
+    }
 }
