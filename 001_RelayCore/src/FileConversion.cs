@@ -77,9 +77,14 @@ namespace RelayCore
             for (int i = p.ContentStart; i < p.DataEnd; i++)
             {
                 char c = t[i];
-                // A JSON-escaped '/' or '+' arrives as a backslash pair; dropping every backslash
-                // turns both back into base64 characters.
-                if (c == '\\') continue; // JSON-escaped '/' and '+' sometimes arrive as '\/' and '\+'
+                // A JSON-escaped '/' or '+' arrives as a backslash pair; dropping the backslash
+                // turns both back into base64 characters. An escaped line break (\n, \r) is
+                // dropped whole, letter included.
+                if (c == '\\')
+                {
+                    if (i + 1 < p.DataEnd && (t[i + 1] == 'n' || t[i + 1] == 'r')) i++;
+                    continue;
+                }
                 // The url-safe alphabet maps onto the standard one, so either encoding decodes the
                 // same way.
                 if (c == '-') c = '+';

@@ -121,6 +121,8 @@ namespace RelayCore
                 if (pct < 0) pct = 0; if (pct > 1) pct = 1;
                 p.Append(",{\"k\":\"Affinitaet\",\"detail\":\"gleiche Session, Cache-Waerme ").Append(Math.Round(pct * 100).ToString("0", inv)).Append("%\",\"pts\":").Append(r.Affinity.ToString("0.#", inv)).Append("}");
             }
+            if (r.Preferred != 0)
+                p.Append(",{\"k\":\"Bevorzugt\",\"detail\":\"erste Wahl der Kategorie\",\"pts\":").Append(r.Preferred.ToString("0.#", inv)).Append("}");
             return "{\"node\":\"" + JsonText.EscapeMinimal(node) + "\",\"total\":" + r.Total.ToString("0.#", inv) + ",\"parts\":[" + p.ToString() + "]}";
         }
 

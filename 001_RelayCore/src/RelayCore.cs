@@ -117,6 +117,7 @@ namespace RelayCore
 
         public CanvioJobInfo WaitForJob(string jobId, DateTime deadlineUtc)
         {
+            LastError = null;
             CanvioJobInfo latest = null;
             int failures = 0;
             int polls = 0;

@@ -44,10 +44,10 @@ namespace RelayCore
             // ']' truncates it, and escaped quotes inside patterns are not handled.
             Match list = Regex.Match(json, @"""capable""\s*:\s*\[([^\]]*)\]");
             if (!list.Success) return pats;
-            // Empty strings "" are skipped because the group needs at least one character;
+            // Empty strings "" are matched and skipped, so the next pattern starts at its own quote;
             // Configure later drops whitespace-only entries.
-            foreach (Match m in Regex.Matches(list.Groups[1].Value, @"""([^""]+)"""))
-                pats.Add(m.Groups[1].Value);
+            foreach (Match m in Regex.Matches(list.Groups[1].Value, @"""([^""]*)"""))
+                if (m.Groups[1].Length > 0) pats.Add(m.Groups[1].Value);
             return pats;
         }
 

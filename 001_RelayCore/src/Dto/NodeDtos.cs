@@ -9,13 +9,13 @@ namespace RelayCore.Dto
     [DataContract]
     public class RCacheDiskDto
     {
-        public string body { get; set; }
+        [DataMember] public string body { get; set; }
 
-        public string ct { get; set; }
+        [DataMember] public string ct { get; set; }
 
-        public int status { get; set; }
+        [DataMember] public int status { get; set; }
 
-        public string utc { get; set; }
+        [DataMember] public string utc { get; set; }
     }
 
     // Disk-persist shapes for hourly throughput.
