@@ -86,11 +86,12 @@ public class RequestTests
         Assert.Equal("u1", client.Upload(data, "a.docx", "application/octet-stream", deadline));
         Assert.Equal(3, client.LastChunkCount);
         var job = client.CreateJob("u1", "docx", FileConversion.CinfoTarget, "ref", null, deadline);
+        Assert.Null(client.GetJob("missing", deadline));
+        Assert.Equal("Status: HTTP 404 not_found", client.LastError);
+        // A wait that succeeds leaves no error of an earlier call behind.
         Assert.Equal("done", client.WaitForJob(job.Id, deadline).Status);
         Assert.Null(client.LastError);
         Assert.Equal(data, client.GetResult(job.Id, deadline));
-        Assert.Null(client.GetJob("missing", deadline));
-        Assert.Equal("Status: HTTP 404 not_found", client.LastError);
     }
 
     [Fact]
