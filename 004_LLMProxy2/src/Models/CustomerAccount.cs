@@ -34,18 +34,18 @@ public class CustomerAccount
     public int DailyRequestQuota { get; set; } = 10000;
 
     /// <summary>
-    /// Not saved, so daily usage starts at zero after each load.
+    /// Saved with the customer, so the day's usage survives a reload and the quota can trip.
     /// </summary>
-    [JsonIgnore]
+    [JsonPropertyName("dailyTokensUsed")]
     public long DailyTokensUsed { get; set; }
 
-    [JsonIgnore]
+    [JsonPropertyName("dailyRequestsUsed")]
     public int DailyRequestsUsed { get; set; }
 
     /// <summary>
     /// Defaults to today's UTC date at construction.
     /// </summary>
-    [JsonIgnore]
+    [JsonPropertyName("lastResetDate")]
     public DateTime LastResetDate { get; set; } = DateTime.UtcNow.Date;
 
     [JsonIgnore]

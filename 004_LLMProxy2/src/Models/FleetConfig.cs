@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace LLMProxy2.Models;
 
 /// <summary>
@@ -7,6 +9,8 @@ public sealed class FleetConfig
 {
     public int Version { get; set; } = 1;
     public string? Etag { get; set; }
+    // Filled into the case-insensitive dictionary instead of being replaced by a case-sensitive one.
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, CustomerOverride> Customers { get; set; }
         = new(StringComparer.OrdinalIgnoreCase);
 }

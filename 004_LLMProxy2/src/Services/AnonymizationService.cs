@@ -29,9 +29,13 @@ public class AnonymizationService
     private readonly Dictionary<string, List<(Regex regex, KeywordMapping mapping)>> _cache = new();
     private readonly object _cacheLock = new();
 
-    public AnonymizationService(DatabaseManager db)
+    private readonly string _baseUrl;
+
+    /// <param name="baseUrl">The upstream chat API (DeepSeek:BaseUrl) that the keyword scan asks.</param>
+    public AnonymizationService(DatabaseManager db, string baseUrl = "https://api.deepseek.com")
     {
         _db = db;
+        _baseUrl = baseUrl.TrimEnd('/');
     }
 
     public void InvalidateCache(string customerId)
@@ -279,7 +283,7 @@ public class AnonymizationService
             });
             var request = new System.Net.Http.HttpRequestMessage(
                 System.Net.Http.HttpMethod.Post,
-                "https://api.deepseek.com/v1/chat/completions")
+                _baseUrl + "/v1/chat/completions")
             {
                 Content = new System.Net.Http.StringContent(requestBody, System.Text.Encoding.UTF8, "application/json")
             };

@@ -91,6 +91,7 @@ public class ConfigurationService : IDisposable
         }
 
         _configuration = BuildConfiguration();
+        JumpServerEndpointResolver.ConfigureDefaultTenantBaseUrl(GetDefaultTenantBaseUrl());
     }
 
     private IConfigurationRoot BuildConfiguration()
@@ -145,9 +146,12 @@ public class ConfigurationService : IDisposable
     }
     public string GetDeepSeekBaseUrl() => _configuration["DeepSeek:BaseUrl"] ?? "https://api.deepseek.com";
     
+    /// <summary>The fleet's model map; the status reporter fills it, the request rewriter reads it.</summary>
+    public ModelMapStore ModelMap { get; } = new();
+
     public ModelMappings LoadModelMappings()
     {
-        return new ModelMappings();
+        return new ModelMappings { Mappings = new(ModelMap.CurrentMap(), StringComparer.OrdinalIgnoreCase) };
     }
     
     public JumpServerConfig LoadJumpServerConfig()

@@ -46,18 +46,19 @@ public class LocalProxyService : IDisposable
         _db = db;
         _additionalHeaders = additionalHeaders;
         _upstreamTimeout = ResolveTimeout(upstreamTimeoutMs);
+        _anonymizer.OnWordAnonymized += (_, _, _) => _metrics.RecordAnonymized();
     }
 
     public async Task StartAsync()
     {
         if (_running) return;
         _listener = new HttpListener();
-        var hostPrefix = $"http://localhost:{_listenPort}/";
+        var hostPrefix = $"http://{_listenHost}:{_listenPort}/";
         var localhostPrefix = $"http://127.0.0.1:{_listenPort}/";
         try
         {
             _listener.Prefixes.Add(localhostPrefix);
-            _listener.Prefixes.Add(hostPrefix);
+            if (hostPrefix != localhostPrefix) _listener.Prefixes.Add(hostPrefix);
             _listener.Start();
         }
         catch (HttpListenerException)
@@ -157,7 +158,7 @@ public class LocalProxyService : IDisposable
             var fwdBody = _rewriter.RewriteRequestBody(rawBody) ?? rawBody;
             // Masking uses the customer id, and the same id must be used to restore the response
             // below.
-            fwdBody = _anonymizer.Anonymize(fwdBody, customer.Id);
+            fwdBody = _anonymizer.AnonymizeJsonBody(fwdBody, customer.Id);
             var targetPath = RequestRewriter.NormalizeOpenAiPath(path);
             // Forward to the configured remote endpoint. Local caller headers are ignored.
             using var client = new HttpClient();
@@ -182,7 +183,8 @@ public class LocalProxyService : IDisposable
             // Restoring runs after the response rewrite, so rewriting sees masked text.
             respBody = _anonymizer.Deanonymize(respBody, customer.Id);
             var latency = DateTime.UtcNow - startTime;
-            _metrics.RecordSuccess((long)latency.TotalMilliseconds);
+            if (apiResp.IsSuccessStatusCode) _metrics.RecordSuccess((long)latency.TotalMilliseconds);
+            else _metrics.RecordFailure();
             // Track tokens
             var (pt, ct2, cached) = (0, 0, 0);
             try
@@ -204,9 +206,7 @@ public class LocalProxyService : IDisposable
             var cost = CostModel.EstimateUsd(pt, ct2);
             // Upstream error statuses are passed through; only exceptions turn into 502.
             res.StatusCode = (int)apiResp.StatusCode;
-            res.ContentType = apiResp.Content.Headers.ContentType?.ToString() ?? "application/json";
-            // WriteJson overwrites the content type set just above with application/json;
-            // charset=utf-8.
+            res.ContentType = apiResp.Content.Headers.ContentType?.ToString() ?? "application/json; charset=utf-8";
             await WriteJson(res, respBody);
             _transcript.SaveTranscript(customer.Id, requestId, method, path, rawBody, respBody,
                 (int)apiResp.StatusCode, latency.TotalMilliseconds, pt, ct2, cost, cached, "local_proxy", callerAddress, "local");
@@ -219,7 +219,8 @@ public class LocalProxyService : IDisposable
             try
             {
                 res.StatusCode = 502;
-                await WriteText(res, "{\"error\":\"" + ex.Message + "\"}");
+                res.ContentType = "application/json; charset=utf-8";
+                await WriteJson(res, JsonSerializer.Serialize(new { error = ex.Message }));
             }
             catch { }
         }
@@ -234,7 +235,6 @@ public class LocalProxyService : IDisposable
     {
         var b = Encoding.UTF8.GetBytes(json);
         res.ContentLength64 = b.Length;
-        res.ContentType = "application/json; charset=utf-8";
         await res.OutputStream.WriteAsync(b);
         res.OutputStream.Close();
     }

@@ -85,7 +85,7 @@ public class MetricsService
         var now = (nowUtc ?? DateTime.UtcNow).ToUniversalTime();
         // The window covers maxBuckets buckets ending at the one holding now; e.g. 36 one-hour
         // buckets start 35 hours back, aligned to the hour.
-        var oldestBucketUtc = AlignToBucketUtc(now - TimeSpan.FromTicks(bucketTicks * Math.Max(1, maxBuckets - 1)), bucketTicks);
+        var oldestBucketUtc = AlignToBucketUtc(now - TimeSpan.FromTicks(bucketTicks * Math.Max(0, maxBuckets - 1)), bucketTicks);
 
         var grouped = _tokenTimeline
             .Where(point => point.BucketStartUtc >= oldestBucketUtc)

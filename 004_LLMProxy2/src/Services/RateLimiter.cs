@@ -4,7 +4,7 @@ using LLMProxy2.Models;
 namespace LLMProxy2.Services;
 
 /// <summary>Per-customer sliding-window rate limiter.</summary>
-public class RateLimiter
+public class RateLimiter(MetricsService? metrics = null)
 {
     private readonly ConcurrentDictionary<string, RateLimitBucket> _buckets = new();
     public int RateLimitedCount;
@@ -20,6 +20,7 @@ public class RateLimiter
         if (!allowed)
         {
             Interlocked.Increment(ref RateLimitedCount);
+            metrics?.RecordRateLimited();
         }
         return allowed;
     }

@@ -163,6 +163,8 @@ public class RequestRewriter
         {
             if (choice is not JsonObject c) continue;
             if (c["message"] is not JsonObject msg) continue;
+            // Tool calls and multi-part content are answers of their own and stay as they are.
+            if (msg["tool_calls"] is not null || msg["content"] is JsonArray) continue;
             var content = TryGetString(msg["content"]);
             var reasoning = TryGetString(msg["reasoning_content"]);
             var finishReason = TryGetString(c["finish_reason"]);

@@ -34,7 +34,7 @@ public sealed class ResumableDownload
         }
 
         // Partial data is kept only when the stored URL, size and hash match this request; with no
-        // metadata it is kept only when no hash is given.
+        // metadata it is kept only when a hash is given, which then proves the finished bytes.
         if (File.Exists(path) && (previous is null ? string.IsNullOrWhiteSpace(hash)
             : previous.Url != url || previous.Size != expected || previous.Hash != hash))
         {
