@@ -46,6 +46,35 @@ public sealed class FleetHost : IAsyncDisposable
     }
 }
 
+/// <summary>The llama-server stand-in as an OpenAI-style upstream on a free port of its own.</summary>
+public sealed class UpstreamHost : IDisposable
+{
+    private readonly System.Diagnostics.Process _process;
+    public string BaseUrl { get; }
+
+    public UpstreamHost(string dir)
+    {
+        var model = System.IO.Path.Combine(dir, "upstream.gguf");
+        File.WriteAllBytes(model, "GGUF"u8.ToArray());
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        BaseUrl = $"http://127.0.0.1:{port}";
+        _process = System.Diagnostics.Process.Start("dotnet", [System.IO.Path.Combine(AppContext.BaseDirectory, "LlamaServer.dll"), "-m", model, "--port", port.ToString()])!;
+        using var http = new HttpClient();
+        for (var i = 0; i < 100; i++)
+        {
+            try { if (http.GetAsync(BaseUrl + "/health").Result.IsSuccessStatusCode) return; }
+            catch (AggregateException) { }
+            Thread.Sleep(100);
+        }
+        throw new TimeoutException("Der Upstream-Stand-in startet nicht.");
+    }
+
+    public void Dispose() { _process.Kill(); _process.WaitForExit(); _process.Dispose(); }
+}
+
 /// <summary>
 /// Serves fixed bodies by URL in memory, with byte ranges and a strong ETag, so the download code
 /// runs its resume path without a server.
