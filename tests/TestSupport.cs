@@ -46,34 +46,50 @@ public sealed class FleetHost : IAsyncDisposable
     }
 }
 
-/// <summary>The llama-server stand-in as an OpenAI-style upstream on a free port of its own.</summary>
-public sealed class UpstreamHost : IDisposable
+/// <summary>A stand-in program on a free loopback port of its own, stopped with the test.</summary>
+public class StandInProcess : IDisposable
 {
     private readonly System.Diagnostics.Process _process;
     public string BaseUrl { get; }
 
-    public UpstreamHost(string dir)
+    protected StandInProcess(string dll, string readyPath, Func<int, IEnumerable<string>> args, Dictionary<string, string>? env = null)
     {
-        var model = System.IO.Path.Combine(dir, "upstream.gguf");
-        File.WriteAllBytes(model, "GGUF"u8.ToArray());
         var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         BaseUrl = $"http://127.0.0.1:{port}";
-        _process = System.Diagnostics.Process.Start("dotnet", [System.IO.Path.Combine(AppContext.BaseDirectory, "LlamaServer.dll"), "-m", model, "--port", port.ToString()])!;
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet", [System.IO.Path.Combine(AppContext.BaseDirectory, dll), .. args(port)]);
+        foreach (var (key, value) in env ?? []) start.Environment[key] = value.Replace("{url}", BaseUrl);
+        _process = System.Diagnostics.Process.Start(start)!;
         using var http = new HttpClient();
         for (var i = 0; i < 100; i++)
         {
-            try { if (http.GetAsync(BaseUrl + "/health").Result.IsSuccessStatusCode) return; }
+            try { if (http.GetAsync(BaseUrl + readyPath).Result.IsSuccessStatusCode) return; }
             catch (AggregateException) { }
             Thread.Sleep(100);
         }
-        throw new TimeoutException("Der Upstream-Stand-in startet nicht.");
+        throw new TimeoutException(dll + " startet nicht.");
     }
 
     public void Dispose() { _process.Kill(); _process.WaitForExit(); _process.Dispose(); }
 }
+
+/// <summary>The llama-server stand-in as an OpenAI-style upstream.</summary>
+public sealed class UpstreamHost(string dir) : StandInProcess("LlamaServer.dll", "/health",
+    port => ["-m", Model(dir), "--port", port.ToString()])
+{
+    private static string Model(string dir)
+    {
+        var model = System.IO.Path.Combine(dir, "upstream.gguf");
+        File.WriteAllBytes(model, "GGUF"u8.ToArray());
+        return model;
+    }
+}
+
+/// <summary>The LM Studio stand-in with the given models; the `lms` stand-in reaches it through LMSTUDIO_URL.</summary>
+public sealed class LmStudioHost(string models) : StandInProcess("LmStudio.dll", "/api/v0/models", _ => [],
+    new() { ["LMSTUDIO_URL"] = "{url}", ["LMSTUDIO_MODELS"] = models });
 
 /// <summary>
 /// Serves fixed bodies by URL in memory, with byte ranges and a strong ETag, so the download code

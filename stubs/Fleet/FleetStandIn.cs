@@ -163,6 +163,54 @@ public static class FleetStandIn
             job.Answer.TrySetResult(answer);
             return Results.Ok();
         });
+        // Monitoring ingest and the relay's command endpoint, one api.ashx as the node expects.
+        // The operator's side (queue a command, read its result, push config, categories and the
+        // model map) uses the same address with actions of its own.
+        var reports = new ConcurrentDictionary<string, JsonObject>();
+        var pushed = new ConcurrentDictionary<string, JsonNode>();
+        var commands = new ConcurrentQueue<JsonObject>();
+        var results = new ConcurrentDictionary<string, JsonObject>();
+        var monitorSecret = Environment.GetEnvironmentVariable("FLEET_MONITOR_SECRET") ?? "";
+        app.MapMethods("/monitor/api.ashx", ["GET", "POST"], async (HttpContext c) =>
+        {
+            var q = c.Request.Query;
+            if (monitorSecret.Length > 0 && c.Request.Headers["X-LLMProxy-Auth"] != monitorSecret) return Results.Unauthorized();
+            string body = await new StreamReader(c.Request.Body).ReadToEndAsync();
+            switch (q["action"].ToString())
+            {
+                case "status":
+                    if (JsonNode.Parse(body) is not JsonObject report) return Results.BadRequest();
+                    reports[report["clientId"]?.GetValue<string>() ?? "?"] = report;
+                    return Results.Json(new JsonObject { ["nextMinIntervalMs"] = 0, ["modelMap"] = pushed.GetValueOrDefault("modelmap")?.DeepClone() });
+                case "config" or "categories" or "modelmap":
+                    return pushed.TryGetValue(q["action"]!, out var node)
+                        ? Results.Text((q["action"] == "modelmap" ? new JsonObject { ["modelMap"] = node.DeepClone() } : node).ToJsonString(), "application/json")
+                        : Results.NotFound();
+                case "push":
+                    pushed[q["what"].ToString()] = JsonNode.Parse(body)!;
+                    return Results.Ok();
+                case "report":
+                    return reports.TryGetValue(q["clientId"].ToString(), out var last) ? Results.Text(last.ToJsonString(), "application/json") : Results.NotFound();
+                case "queue-command":
+                    var id = Hex(6);
+                    commands.Enqueue(new JsonObject { ["commandId"] = id, ["nodeId"] = q["nodeId"].ToString(), ["command"] = q["command"].ToString(), ["args"] = q["args"].ToString() });
+                    return Results.Json(new { commandId = id });
+                case "command":
+                    // One pending command for this node at a time, oldest first.
+                    var pending = commands.FirstOrDefault(x => x["nodeId"]!.GetValue<string>() == q["nodeId"] && !results.ContainsKey(x["commandId"]!.GetValue<string>()) && x["sent"] is null);
+                    if (pending is null) return Results.Json(new { none = true });
+                    pending["sent"] = true;
+                    return Results.Text(pending.ToJsonString(), "application/json");
+                case "command-result":
+                    results[q["commandId"].ToString()] = new JsonObject { ["ok"] = q["ok"] == "1", ["output"] = body };
+                    return Results.Ok();
+                case "command-status":
+                    return results.TryGetValue(q["commandId"].ToString(), out var result) ? Results.Text(result.ToJsonString(), "application/json") : Results.NotFound();
+                default:
+                    return Results.BadRequest();
+            }
+        });
+
         // Update feed and packages: the newest briraro-connector-<version>-linux-x64.zip in FLEET_UPDATES.
         var updates = Environment.GetEnvironmentVariable("FLEET_UPDATES");
         app.MapGet("/downloads/connector/feed.json", () =>
