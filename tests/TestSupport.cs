@@ -158,3 +158,7 @@ public static class Packages
         return path;
     }
 }
+
+/// <summary>The InvokeAI stand-in with one main model of the given base.</summary>
+public sealed class InvokeAiHost(string model) : StandInProcess("InvokeAI.dll", "/api/v2/models/", _ => [],
+    new() { ["INVOKEAI_URL"] = "{url}", ["INVOKEAI_MODEL"] = model });

@@ -129,3 +129,30 @@ public class OperationsTests
         Assert.Equal("session_missing", reason);
     }
 }
+
+public class ImageTests
+{
+    [Fact]
+    public async Task InvokeAiRendersTheRequestedSizes()
+    {
+        using var invoke = new InvokeAiHost("SDXL Test:sdxl");
+        using var http = new HttpClient();
+        var adapter = new InvokeAiAdapter(http, _ => { });
+        var png = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(FleetHost.Repo, "003_BRIRAROConnector", "Assets", "Status", "base", "connector-app-base-64.png")));
+
+        var txt2img = await adapter.GenerateAsync(invoke.BaseUrl, "key", "/v1/images/generations", "{\"prompt\":\"ein Leuchtturm\",\"size\":\"96x64\",\"n\":2}", CancellationToken.None);
+        var images = JsonNode.Parse(await txt2img.Content.ReadAsStringAsync())!["data"]!.AsArray();
+        Assert.Equal(2, images.Count);
+        var bytes = Convert.FromBase64String(images[0]!["b64_json"]!.GetValue<string>());
+        Assert.Equal((96, 64), (System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(16)), System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(20))));
+
+        var inpaint = await adapter.GenerateAsync(invoke.BaseUrl, "key", "/v1/images/edits", $"{{\"prompt\":\"p\",\"size\":\"64x64\",\"image\":\"{png}\",\"mask\":\"{png}\"}}", CancellationToken.None);
+        Assert.True(inpaint.IsSuccessStatusCode);
+
+        var invalid = await adapter.GenerateAsync(invoke.BaseUrl, "key", "/v1/images/edits", $"{{\"prompt\":\"p\",\"mask\":\"{png}\"}}", CancellationToken.None);
+        Assert.Equal(400, (int)invalid.StatusCode);
+        using var flux = new InvokeAiHost("FLUX Dev:flux");
+        var missing = await adapter.GenerateAsync(flux.BaseUrl, "key", "/v1/images/generations", "{\"prompt\":\"p\"}", CancellationToken.None);
+        Assert.Equal(503, (int)missing.StatusCode);
+    }
+}
