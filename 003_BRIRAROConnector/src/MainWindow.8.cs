@@ -194,17 +194,8 @@ public sealed partial class MainWindow
         RefreshShell();
     }
 
-    private static DriveSnapshot[] ReadDrives()
-    {
-        string[] system = ["/proc", "/sys", "/dev", "/run", "/boot", "/snap", "/mnt/sandboxing", "/var/lib"];
-        return DriveInfo.GetDrives()
-            .Where(d => { try { return d.IsReady && d.DriveType is DriveType.Fixed or DriveType.Removable && d.TotalSize > 1_000_000_000; } catch (IOException) { return false; } })
-            .Where(d => !system.Any(s => d.Name.StartsWith(s, StringComparison.Ordinal)))
-            .Select(d => new DriveSnapshot(d.RootDirectory.FullName,
-                OperatingSystem.IsWindows() ? d.Name.TrimEnd('\\') + " " + d.VolumeLabel : d.Name == "/" ? "System" : d.Name,
-                d.AvailableFreeSpace, d.TotalSize, StorageKind.Detect(d.RootDirectory.FullName)))
-            .ToArray();
-    }
+    private static DriveSnapshot[] ReadDrives() =>
+        SetupService.Drives().Select(d => new DriveSnapshot(d.Root, d.Label, d.Free, d.Total, d.Media)).ToArray();
 
     /// <summary>The model folder on a drive; the Linux and macOS root is not the user's, so the home folder takes its place.</summary>
     private static string FolderFor(string root) => root == "/"

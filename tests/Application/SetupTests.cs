@@ -26,6 +26,7 @@ public class SetupTests
         var model = (await setup.LoadCatalogAsync(CancellationToken.None)).Manifest.Models.Single();
         var folder = dir.Combine("BRIRARO", "models");
         Assert.True(SetupRequirements.FreeDiskBytes(folder) > model.SizeBytes);
+        Assert.Contains(SetupService.Drives(), d => d.Root == "/" && d.Free > model.SizeBytes && d.Total >= d.Free);
 
         var phases = new List<ProvisionPhase>();
         var result = await setup.InstallAsync(model, folder, new Progress<ProvisionProgress>(p => phases.Add(p.Phase)), null, CancellationToken.None);

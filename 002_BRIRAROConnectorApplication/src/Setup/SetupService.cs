@@ -48,6 +48,19 @@ public sealed class SetupService(HttpClient http, string dataDir, Uri? catalog =
         return new SetupCatalog(manifest?.Models is { Count: > 0 } ? manifest : throw new InvalidDataException("Der Modellkatalog ist leer."));
     }
 
+    /// <summary>The drives a model can go to: fixed and removable ones of at least 1 GB, without the system's own mounts.</summary>
+    public static List<(string Root, string Label, long Free, long Total, StorageMedia Media)> Drives()
+    {
+        string[] system = ["/proc", "/sys", "/dev", "/run", "/boot", "/snap", "/mnt/sandboxing", "/var/lib"];
+        return DriveInfo.GetDrives()
+            .Where(d => { try { return d.IsReady && d.DriveType is DriveType.Fixed or DriveType.Removable && d.TotalSize > 1_000_000_000; } catch (IOException) { return false; } })
+            .Where(d => !system.Any(s => d.Name.StartsWith(s, StringComparison.Ordinal)))
+            .Select(d => (d.RootDirectory.FullName,
+                OperatingSystem.IsWindows() ? d.Name.TrimEnd('\\') + " " + d.VolumeLabel : d.Name == "/" ? "System" : d.Name,
+                d.AvailableFreeSpace, d.TotalSize, StorageKind.Detect(d.RootDirectory.FullName)))
+            .ToList();
+    }
+
     /// <summary>The model file the module loads: the first .gguf of the model.</summary>
     public static string ModelFile(ManifestModel model, string modelsDirectory) => Path.Combine(modelsDirectory,
         (model.ExpectFiles?.FirstOrDefault(f => f.EndsWith(".gguf", StringComparison.OrdinalIgnoreCase)) ?? model.Target ?? "").Replace('\\', '/'));
