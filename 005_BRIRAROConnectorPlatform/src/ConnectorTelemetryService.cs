@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using BRIRARO.Connector.Application.Setup;
 using LLMProxy2.Abstractions;
 using LLMProxy2.Models;
 using LLMProxy2.Services;
@@ -86,18 +87,8 @@ public sealed class ConnectorTelemetryService : IHardwareInfo, IIdleProbe
         return (total - fields[3] - fields[4], total);
     }
 
-    private static (long TotalMb, long AvailableMb)? Memory()
-    {
-        if (OperatingSystem.IsWindows())
-        {
-            var status = new MemoryStatus { Length = (uint)Marshal.SizeOf<MemoryStatus>() };
-            return GlobalMemoryStatusEx(ref status) ? ((long)(status.TotalPhysical >> 20), (long)(status.AvailablePhysical >> 20)) : null;
-        }
-        if (!OperatingSystem.IsLinux()) return null;
-        var info = File.ReadLines("/proc/meminfo").Select(l => l.Split(':')).Where(p => p.Length == 2)
-            .ToDictionary(p => p[0], p => long.Parse(p[1].Trim().Split(' ')[0]) / 1024);
-        return (info["MemTotal"], info["MemAvailable"]);
-    }
+    private static (long TotalMb, long AvailableMb)? Memory() =>
+        SystemMemory.TotalPhysicalBytes() is long total && SystemMemory.AvailablePhysicalBytes() is long available ? (total >> 20, available >> 20) : null;
 
     private List<GpuInfo> NvidiaGpus()
     {
@@ -124,18 +115,10 @@ public sealed class ConnectorTelemetryService : IHardwareInfo, IIdleProbe
     private struct LastInputInfo { public uint Size; public uint Time; }
 
     [StructLayout(LayoutKind.Sequential)]
-    private struct MemoryStatus
-    {
-        public uint Length, MemoryLoad;
-        public ulong TotalPhysical, AvailablePhysical, TotalPageFile, AvailablePageFile, TotalVirtual, AvailableVirtual, AvailableExtendedVirtual;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
     private struct XScreenSaverInfo { public IntPtr Window; public int State, Kind; public ulong TilOrSince, Idle, EventMask; }
 
     [DllImport("user32.dll")] private static extern bool GetLastInputInfo(ref LastInputInfo info);
     [DllImport("kernel32.dll")] private static extern bool GetSystemTimes(out ulong idle, out ulong kernel, out ulong user);
-    [DllImport("kernel32.dll")] private static extern bool GlobalMemoryStatusEx(ref MemoryStatus status);
     [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(string? name);
     [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr display);
     [DllImport("libX11.so.6")] private static extern IntPtr XDefaultRootWindow(IntPtr display);

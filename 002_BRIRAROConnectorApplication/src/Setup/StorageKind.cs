@@ -37,26 +37,32 @@ public static class StorageKind
     }
 }
 
-/// <summary>Free memory for the model: physically available, and available including the page file or swap.</summary>
+/// <summary>Memory for the model: physically available, available including the page file or swap, and installed.</summary>
 public static class SystemMemory
 {
-    public static long? FreeMemoryBytes() => Read(total: true);
+    private enum Kind { Available, WithSwap, Total }
 
-    public static long? AvailablePhysicalBytes() => Read(total: false);
+    public static long? FreeMemoryBytes() => Read(Kind.WithSwap);
 
-    private static long? Read(bool total)
+    public static long? AvailablePhysicalBytes() => Read(Kind.Available);
+
+    public static long? TotalPhysicalBytes() => Read(Kind.Total);
+
+    private static long? Read(Kind kind)
     {
         try
         {
             if (OperatingSystem.IsWindows())
             {
                 var status = new MemoryStatus { Length = (uint)Marshal.SizeOf<MemoryStatus>() };
-                return GlobalMemoryStatusEx(ref status) ? (long)(total ? status.AvailablePageFile : status.AvailablePhysical) : null;
+                return GlobalMemoryStatusEx(ref status)
+                    ? (long)(kind switch { Kind.WithSwap => status.AvailablePageFile, Kind.Total => status.TotalPhysical, _ => status.AvailablePhysical })
+                    : null;
             }
             if (!OperatingSystem.IsLinux()) return null;
             var info = File.ReadLines("/proc/meminfo").Select(line => line.Split(':')).Where(p => p.Length == 2)
                 .ToDictionary(p => p[0], p => long.Parse(p[1].Trim().Split(' ')[0]) * 1024);
-            return info["MemAvailable"] + (total ? info.GetValueOrDefault("SwapFree") : 0);
+            return kind == Kind.Total ? info["MemTotal"] : info["MemAvailable"] + (kind == Kind.WithSwap ? info.GetValueOrDefault("SwapFree") : 0);
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException or FormatException or KeyNotFoundException)
         {
