@@ -15,6 +15,8 @@ public sealed class PortableRuntimeService(HttpClient http, string dataDir, Func
     private readonly SemaphoreSlim _gate = new(1, 1);
     private Process? _process;
     private string? _modelId;
+    /// <summary>The installed llama-server once found, so the snapshot read every second does not walk modules/ again.</summary>
+    private string? _server;
     private string _detail = "Nicht gestartet.";
 
     public PortableRuntimeSnapshot Snapshot
@@ -23,7 +25,7 @@ public sealed class PortableRuntimeService(HttpClient http, string dataDir, Func
         {
             var process = _process;
             var running = process is not null && !process.HasExited;
-            return new(PortableRuntimeInstaller.FindServer(dataDir) is not null, running, running ? _modelId : null, _detail, running ? process!.Id : null);
+            return new((_server ??= PortableRuntimeInstaller.FindServer(dataDir)) is not null, running, running ? _modelId : null, _detail, running ? process!.Id : null);
         }
     }
 
@@ -49,11 +51,11 @@ public sealed class PortableRuntimeService(HttpClient http, string dataDir, Func
             if (_process is { HasExited: false } && _modelId == modelId) return;
             await StopCoreAsync();
             if (!File.Exists(modelFile)) throw new FileNotFoundException("Die Modelldatei fehlt: " + modelFile);
-            var server = PortableRuntimeInstaller.FindServer(dataDir);
+            var server = _server ??= PortableRuntimeInstaller.FindServer(dataDir);
             if (server is null)
             {
                 _detail = "Rechenmodul wird installiert …";
-                server = await PortableRuntimeInstaller.InstallAsync(http, dataDir, null, ct);
+                server = _server = await PortableRuntimeInstaller.InstallAsync(http, dataDir, null, ct);
             }
             if (!OperatingSystem.IsWindows())
                 File.SetUnixFileMode(server, File.GetUnixFileMode(server) | UnixFileMode.UserExecute);
