@@ -17,8 +17,20 @@ export FLEET_URL=https://127.0.0.1:5443 FLEET_CERT="${TMPDIR:-/tmp}/briraro-flee
 rm -f "$FLEET_CERT"
 dotnet stubs/Fleet/bin/Debug/net10.0/Fleet.dll &
 fleet=$!
-trap 'kill $fleet' EXIT
-until [ -s "$FLEET_CERT" ]; do sleep 0.2; done
-export BRIRARO_FLEET_URL="$FLEET_URL" SSL_CERT_FILE="$FLEET_CERT" BROWSER="$PWD/stubs/browser"
-if [ -n "${CONNECTOR:-}" ]; then xvfb-run -a "$CONNECTOR" "$@"
-else xvfb-run -a dotnet run --project 003_BRIRAROConnector -- "$@"; fi
+# Its own X server rather than xvfb-run's, so the display outlives the program when an update
+# hands over to the helper; -displayfd picks a free display and writes its number once it is up.
+display="${TMPDIR:-/tmp}/briraro-display"
+rm -f "$display"
+Xvfb -displayfd 3 3>"$display" 2>/dev/null &
+trap "kill $fleet $!" EXIT
+until [ -s "$FLEET_CERT" ] && [ -s "$display" ]; do sleep 0.2; done
+export DISPLAY=":$(cat "$display")" BRIRARO_FLEET_URL="$FLEET_URL" SSL_CERT_FILE="$FLEET_CERT" BROWSER="$PWD/stubs/browser"
+running_from() { for exe in /proc/[0-9]*/exe; do [[ $(readlink "$exe" 2>/dev/null) == "$1"/* ]] && return; done; return 1; }
+if [ -n "${CONNECTOR:-}" ]; then
+  status=0; "$CONNECTOR" "$@" || status=$?
+  # An update hands over to a helper copy beside the install, which starts the new version (or the
+  # old one again after a rollback): the display and the fleet stay up while any of them runs.
+  beside=$(dirname "$(dirname "$(realpath "$CONNECTOR")")")
+  while running_from "$beside"; do sleep 1; done
+  exit $status
+else dotnet run --project 003_BRIRAROConnector -- "$@"; fi
