@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 
 namespace RelayCore
@@ -70,20 +71,40 @@ namespace RelayCore
         public static byte[] DecodeBytes(FilePart p)
         {
             if (p == null || !p.IsBase64) return null;
+            var sb = Base64Letters(p.Text, p.ContentStart, p.DataEnd, int.MaxValue);
+            while (sb.Length % 4 != 0) sb.Append('=');
+            // Data that is still not base64 after cleanup yields null instead of throwing.
+            try { return Convert.FromBase64String(sb.ToString()); }
+            catch (FormatException) { return null; }
+        }
+
+        /// <summary>The base64 letters of t[start..end) inside a JSON string, at most max of them:
+        /// escapes read, CR, LF and spaces dropped, the url-safe alphabet mapped onto the standard
+        /// one. DecodeBytes and ImageSize both read base64 through this.</summary>
+        internal static StringBuilder Base64Letters(string t, int start, int end, int max)
+        {
             // The capacity is an upper bound: dropped backslashes and whitespace only make the
             // stripped text shorter before padding.
-            var sb = new StringBuilder(p.DataEnd - p.ContentStart);
-            string t = p.Text;
-            for (int i = p.ContentStart; i < p.DataEnd; i++)
+            var sb = new StringBuilder(Math.Min(end - start, max));
+            for (int i = start; i < end && sb.Length < max; i++)
             {
                 char c = t[i];
                 // A JSON-escaped '/' or '+' arrives as a backslash pair; dropping the backslash
-                // turns both back into base64 characters. An escaped line break (\n, \r) is
-                // dropped whole, letter included.
+                // turns both back into base64 characters. \uXXXX stands for its character
+                // (System.Text.Json writes '+' as \u002B). An escaped line break or tab (\n, \r,
+                // \t) is dropped whole, letter included.
                 if (c == '\\')
                 {
-                    if (i + 1 < p.DataEnd && (t[i + 1] == 'n' || t[i + 1] == 'r')) i++;
-                    continue;
+                    if (i + 5 < end && t[i + 1] == 'u' && int.TryParse(t.AsSpan(i + 2, 4), NumberStyles.HexNumber, null, out int u))
+                    {
+                        c = (char)u;
+                        i += 5;
+                    }
+                    else
+                    {
+                        if (i + 1 < end && (t[i + 1] == 'n' || t[i + 1] == 'r' || t[i + 1] == 't')) i++;
+                        continue;
+                    }
                 }
                 // The url-safe alphabet maps onto the standard one, so either encoding decodes the
                 // same way.
@@ -92,10 +113,7 @@ namespace RelayCore
                 if (c == '\r' || c == '\n' || c == ' ') continue;
                 sb.Append(c);
             }
-            while (sb.Length % 4 != 0) sb.Append('=');
-            // Data that is still not base64 after cleanup yields null instead of throwing.
-            try { return Convert.FromBase64String(sb.ToString()); }
-            catch (FormatException) { return null; }
+            return sb;
         }
 
         /// <summary>A plain-embedded part's own text, JSON-unescaped; for

@@ -13,15 +13,9 @@ namespace RelayCore
         {
             w = 0; h = 0;
             if (text == null || start < 0 || end > text.Length || start >= end) return false;
-            var sb = new StringBuilder();
-            for (int i = start; i < end && sb.Length < MaxHeaderChars; i++)
-            {
-                char c = text[i];
-                // Escaped slashes and line breaks of the JSON string are not base64.
-                if (c == '\\' || c == '\r' || c == '\n' || c == ' ') continue;
-                if (c == '=') break;
-                sb.Append(c == '-' ? '+' : c == '_' ? '/' : c);
-            }
+            // Read the way attachments are (escapes of the JSON string, url-safe alphabet); a cut
+            // header keeps whole base64 quads only.
+            var sb = FileConversion.Base64Letters(text, start, end, MaxHeaderChars);
             sb.Length -= sb.Length % 4;
             byte[] b;
             try { b = Convert.FromBase64String(sb.ToString()); }

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.Json;
 using RelayCore;
 
 namespace Tests.RelayCore;
@@ -32,6 +33,19 @@ public class RequestTests
         Assert.True(Vision.MustRouteToVision(body, "qwen3.8-27b"));
         Assert.False(Vision.MustRouteToVision(body, "qwen3.6-35b-a3b"));
         Assert.False(Vision.MustRouteToVision("{\"messages\":[{\"content\":\"nur Text\"}]}", "qwen3.8-27b"));
+
+        // A body written by System.Text.Json ('+' as \u002B) and a JPEG whose base64 is wrapped
+        // every 76 letters (escaped line breaks): both sizes read as they are, 1000 x 500.
+        var jpeg = new byte[107];
+        new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 0, 82 }.CopyTo(jpeg, 0);
+        new byte[] { 0xFF, 0xC0, 0, 17, 8, 0x01, 0xF4, 0x03, 0xE8 }.CopyTo(jpeg, 86);
+        var written = JsonSerializer.Serialize(new[]
+        {
+            new { type = "image_url", image_url = new { url = PngDataUri(1000, 500).Replace("\\/", "/") } },
+            new { type = "image_url", image_url = new { url = "data:image/jpeg;base64," + Convert.ToBase64String(jpeg, Base64FormattingOptions.InsertLineBreaks) } }
+        });
+        Assert.Contains("\\u002B", written);
+        Assert.Equal([(1000, 500), (1000, 500)], ImageParts.Find(written).Select(p => p.TryGetSize(out var pw, out var ph) ? (pw, ph) : (0, 0)));
     }
 
     [Fact]
@@ -44,6 +58,10 @@ public class RequestTests
         var part = FileParts.Find(body).Single();
         Assert.Equal(("notiz.txt", "txt"), (part.FileName, part.Extension));
         Assert.Equal("Zeile eins\nZeile zwei, lang genug für mehrere Base64-Zeilen.", FileConversion.DecodePlainText(part));
+        // System.Text.Json writes the '+' of base64 as \u002B.
+        const string price = "Preis: 5 € + MwSt. (brutto >>> netto)";
+        var written = JsonSerializer.Serialize(new { type = "file", file = new { filename = "preis.txt", file_data = "data:text/plain;base64," + Convert.ToBase64String(Encoding.UTF8.GetBytes(price)) } });
+        Assert.Equal(price, FileConversion.DecodePlainText(FileParts.Find(written).Single()));
 
         var replaced = FileConversion.ReplaceFileParts(body, p => FileConversion.BuildConvertedTextPart(p, FileConversion.DecodePlainText(p)), out var count);
         Assert.Equal(1, count);
