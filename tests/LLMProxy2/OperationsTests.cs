@@ -91,7 +91,8 @@ public class OperationsTests
         using var dir = new TempDir();
         using var lmStudio = new LmStudioHost("m1");
         var path = dir.Combine("appsettings.json");
-        File.WriteAllText(path, "{\"Watchdog\":{\"Enabled\":true,\"Process\":{\"Enabled\":false},\"GpuTemp\":{\"Enabled\":false},\"Disk\":{\"Threshold\":0}}}");
+        // The models folder lies on /dev/shm (tmpfs), another mount than "/": its free space counts.
+        File.WriteAllText(path, "{\"Provisioning\":{\"ModelsDir\":\"/dev/shm/models\"},\"Watchdog\":{\"Enabled\":true,\"Process\":{\"Enabled\":false},\"GpuTemp\":{\"Enabled\":false},\"Disk\":{\"Threshold\":0}}}");
         using var config = new ConfigurationService(path);
         var watchdog = new WatchdogService(config, () => lmStudio.BaseUrl, () => fleet.Base.AbsoluteUri);
         var report = await watchdog.TickAsync(force: true);
@@ -99,6 +100,7 @@ public class OperationsTests
         Assert.False(report.Passthrough);
         Assert.Contains(report.Conditions, c => c.Status == WatchdogStatus.Fail && c.Required);
         Assert.Contains(report.Conditions, c => c.Status == WatchdogStatus.Ok && !c.Required);
+        Assert.Equal($"{new DriveInfo("/dev/shm").AvailableFreeSpace / (1024.0 * 1024.0 * 1024.0):0.0} GB frei", report.Conditions.Single(c => c.Key == "disk").Detail);
         await new HttpClient().PostAsync(lmStudio.BaseUrl + "/_lms/load?model=m1", null);
         Assert.True((await watchdog.TickAsync(force: true)).Passthrough);
         Assert.Same(watchdog.Latest, await watchdog.TickAsync());

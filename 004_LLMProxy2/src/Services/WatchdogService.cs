@@ -188,14 +188,14 @@ public sealed class WatchdogService
                 dir = AppDomain.CurrentDomain.BaseDirectory;
             }
 
-            // GetFullPath first so a relative models directory still resolves to its drive root.
-            string? root = Path.GetPathRoot(Path.GetFullPath(dir));
-            if (string.IsNullOrEmpty(root))
+            // The drive with the longest mount point holding the folder: on Linux the path root is
+            // always "/", which would report the free space of "/" for a models folder on another mount.
+            var drive = ModelPlacement.DriveOf(dir);
+            if (drive == null)
             {
                 return null;
             }
 
-            var drive = new DriveInfo(root);
             // Bytes to GB, e.g. 53687091200 bytes gives 50.0.
             return drive.AvailableFreeSpace / (1024.0 * 1024.0 * 1024.0);
         }
