@@ -153,6 +153,9 @@ public class RequestPathTests
         Assert.True(config.GetWatchdogSettings().Disk.Required);
         // The tenant base URL reaches the endpoint resolver.
         Assert.Equal("https://tenant.example/apps/team-a/jumpserver.ashx", JumpServerEndpointResolver.GetJumpServerUrl(new CustomerAccount { EndpointPath = "team-a" }));
+        // A slug written with slashes stays a slug, though Linux reads it as an absolute file URI.
+        var slashed = new CustomerAccount { EndpointPath = "/baeckerei/" };
+        Assert.Equal(("https://tenant.example/apps/baeckerei/jumpserver.ashx", "baeckerei"), (JumpServerEndpointResolver.GetJumpServerUrl(slashed), JumpServerEndpointResolver.GetEndpointDisplay(slashed)));
 
         // The model map the fleet pushes is what the rewriter gets.
         config.ModelMap.Update(JsonNode.Parse("{\"etag\":\"e1\",\"map\":{\"GPT-4o\":\"qwen\"}}"));

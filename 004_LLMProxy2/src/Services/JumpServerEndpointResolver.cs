@@ -127,7 +127,8 @@ public static class JumpServerEndpointResolver
         }
 
         var trimmed = value.Trim();
-        if (!Uri.TryCreate(trimmed, UriKind.Absolute, out _))
+        // Only web addresses count: on Linux "/baeckerei/" is an absolute file URI, yet a slug.
+        if (!Uri.TryCreate(trimmed, UriKind.Absolute, out var uri) || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
         {
             return false;
         }
