@@ -1,5 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using LLMProxy2.Dispatch;
 using LLMProxy2.Models;
 using LLMProxy2.Services;
@@ -34,19 +36,26 @@ public class RequestPathTests
         using var dir = new TempDir();
         var db = new DatabaseManager(dir.Path);
         db.SaveKeywordMappings("c1", [new KeywordMapping { CustomerId = "c1", OriginalPattern = "Acme", Replacement = "Widget" }]);
-        using var upstream = new UpstreamHost(dir.Path);
-        var anonymizer = new AnonymizationService(db, upstream.BaseUrl + "/");
+        // An upstream whose answer lists terms the way a model does: fenced, one entry without an original.
+        await using var upstream = WebApplication.Create();
+        upstream.Urls.Add("http://127.0.0.1:0");
+        string? asked = null;
+        upstream.MapPost("/v1/chat/completions", async (HttpRequest request) =>
+        {
+            asked = request.Headers.Authorization + " " + await new StreamReader(request.Body).ReadToEndAsync();
+            return Results.Json(new { choices = new[] { new { message = new { content = "```json\n[{\"original\":\"Mia\",\"replacement\":\"Lea\",\"category\":\"name\"},{\"original\":\"\"}]\n```" } } } });
+        });
+        await upstream.StartAsync();
+        var anonymizer = new AnonymizationService(db, upstream.Urls.First() + "/");
         var body = anonymizer.AnonymizeJsonBody("{\"model\":\"Acme\",\"messages\":[{\"role\":\"user\",\"content\":\"Acme und Acmes\"}]}", "c1");
         Assert.Equal("{\"model\":\"Acme\",\"messages\":[{\"role\":\"user\",\"content\":\"Widget und Acmes\"}]}", body);
         Assert.Equal("Acme sagt hallo", anonymizer.Deanonymize("Widget sagt hallo", "c1"));
 
-        var parsed = AnonymizationService.ParseKeywordSuggestions("{\"choices\":[{\"message\":{\"content\":\"```json\\n[{\\\"original\\\":\\\"Mia\\\",\\\"replacement\\\":\\\"Lea\\\",\\\"category\\\":\\\"name\\\"},{\\\"original\\\":\\\"\\\"}]\\n```\"}}]}", "c1");
-        Assert.Equal(("Mia", "Lea", "name"), (parsed.Single().OriginalPattern, parsed.Single().Replacement, parsed.Single().Category));
-
-        // The scan asks the configured upstream; its echo holds no suggestion list.
-        Assert.Empty(await anonymizer.ScanAndSuggestKeywords("Mia arbeitet bei Acme.", "c1", "key"));
-        using var http = new HttpClient();
-        Assert.DoesNotContain("llamacpp:prompt_tokens_total 0\n", await http.GetStringAsync(upstream.BaseUrl + "/metrics"));
+        // The scan sends the sample with the key and turns the listed terms into the customer's mappings.
+        var found = (await anonymizer.ScanAndSuggestKeywords("Mia arbeitet bei Acme.", "c1", "key")).Single();
+        Assert.Equal(("c1", "Mia", "Lea", "name"), (found.CustomerId, found.OriginalPattern, found.Replacement, found.Category));
+        Assert.StartsWith("Bearer key ", asked);
+        Assert.Contains("Mia arbeitet bei Acme.", asked);
     }
 
     [Fact]
