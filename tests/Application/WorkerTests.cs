@@ -45,6 +45,12 @@ public class WorkerTests
         return http.SendAsync(request);
     }
 
+    /// <summary>The relay turns clients away until a node has checked in, so a test asks only after the first poll.</summary>
+    private static async Task CheckedInAsync(ConnectorWorkerHost worker)
+    {
+        for (var i = 0; i < 200 && worker.LastPollOkUtc == DateTime.MinValue; i++) await Task.Delay(50);
+    }
+
     [Fact]
     public async Task RelayJobIsServedByTheModule()
     {
@@ -58,6 +64,7 @@ public class WorkerTests
         try
         {
             await worker.StartAsync(session, CancellationToken.None, ProvideMode.On);
+            await CheckedInAsync(worker);
             await activity.SampleAsync(CancellationToken.None);
             var answer = await (await AskAsync(http, session, "hallo liebe Flotte")).Content.ReadFromJsonAsync<JsonObject>();
             Assert.Equal("hallo liebe Flotte", answer!["choices"]![0]!["message"]!["content"]!.GetValue<string>());
@@ -115,8 +122,9 @@ public class WorkerTests
 
             // A long streamed answer is running when the drain starts: it still reaches the client.
             var words = string.Join(" ", Enumerable.Range(1, 60).Select(i => "w" + i));
+            await CheckedInAsync(worker);
             var asking = AskAsync(http, session, words, stream: true);
-            while (worker.ActiveJobs == 0) await Task.Delay(20);
+            while (worker.ActiveJobs == 0 && !asking.IsCompleted) await Task.Delay(20);
             await worker.StopAndDrainAsync(CancellationToken.None);
             Assert.False(worker.Started);
             Assert.Contains(" w60\"", await (await asking).Content.ReadAsStringAsync());

@@ -93,6 +93,9 @@ public class WindowTests
             await Until(() => Find<Button>(window, b => "Ein".Equals(b.Content)).IsEffectivelyEnabled);
             Click(Find<Button>(window, b => "Ein".Equals(b.Content)));
             await Until(() => Find<TextBlock>(window, t => t.Text is "Bereit").IsVisible);
+            // The relay turns clients away until the node has checked in once.
+            var worker = (ConnectorWorkerHost)typeof(MainWindow).GetField("_workerHost", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
+            await Until(() => worker.LastPollOkUtc != DateTime.MinValue);
             Click(Find<Button>(window, b => "Testen".Equals(b.Content)));
             var toast = (TextBlock)((Border)Find<Control>(window, c => c.Name == "Toast")).Child!;
             await Until(() => toast.Text?.StartsWith("Antwort erhalten") == true, 60);
