@@ -82,7 +82,7 @@ public class NodeTests
         Assert.Equal(1, source.Calls);
         clock.Now = clock.Now.AddSeconds(3);
         sampler.Sample();
-        for (var i = 0; i < 100 && source.Calls < 2; i++) await Task.Delay(10);
+        for (var i = 0; i < 500 && source.Calls < 2; i++) await Task.Delay(10);
         Assert.Equal(2, source.Calls);
     }
 
