@@ -162,7 +162,8 @@ namespace RelayCore {
         }
 
         public static string GameFeedJson(RouteEntry[] snapG, long sinceMs, Func<string, string> ownerOf) {
-            // Job-Event-Feed aus dem Routen-Ring: abgeschlossene Routen nach sinceMs, zeitlich sortiert; nextCursor = groesster Zeitstempel.
+            // Job-Event-Feed aus dem Routen-Ring: nach sinceMs abgeschlossene Routen, zeitlich sortiert; nextCursor = groesster Abschluss-Zeitstempel.
+            // Der Abschluss zaehlt, nicht die Anlage: eine frueh angelegte, spaet fertige Route kaeme sonst nie an.
             List<RouteEntry> feed = new List<RouteEntry>();
             long maxTs = sinceMs;
             DateTime epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
@@ -170,7 +171,7 @@ namespace RelayCore {
                 RouteEntry r = snapG[i];
                 // Only routes with a positive status code count as finished and go into the feed.
                 if (r == null || r.StatusCode <= 0) continue;
-                long t = (long)(r.CreatedUtc - epoch).TotalMilliseconds;
+                long t = (long)((r.CompletedUtc > r.CreatedUtc ? r.CompletedUtc : r.CreatedUtc) - epoch).TotalMilliseconds;
                 // The cursor is exclusive: events at exactly sinceMs were delivered before.
                 // Example: sinceMs 1000 with routes at 1000 and 1500 returns only 1500, and
                 // nextCursor 1500.

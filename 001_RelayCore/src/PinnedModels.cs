@@ -127,7 +127,8 @@ namespace RelayCore
         private static bool ContainsId(ICollection<string> ids, string id)
         {
             if (ids == null) return false;
-            foreach (string x in ids) if (string.Equals(x, id, StringComparison.OrdinalIgnoreCase)) return true;
+            // Installed ids are listed like loaded ones: exact or name:tag.
+            foreach (string x in ids) if (IsPinned(new[] { id }, x)) return true;
             return false;
         }
     }

@@ -146,8 +146,8 @@ namespace RelayCore
                 }
                 polls++;
             }
-            if (latest != null && !CanvioExternal.IsTerminal(latest.Status))
-                LastError = "Frist abgelaufen, Job " + (latest.Status ?? "?");
+            if (latest == null || !CanvioExternal.IsTerminal(latest.Status))
+                LastError = "Frist abgelaufen, Job " + ((latest != null ? latest.Status : null) ?? "?");
             return latest;
         }
 
@@ -440,8 +440,8 @@ namespace RelayCore
     /// Beschreibung), bekommt einen Schlüssel und sendet ihn künftig mit JEDER
     /// Anfrage als "Authorization: Bearer".
     ///
-    /// Eine bereits bekannte Kennung bekommt ihren bestehenden Eintrag samt Schlüssel zurück,
-    /// statt einen zweiten Eintrag zu erzeugen.
+    /// Eine bereits bekannte Kennung erzeugt keinen zweiten Eintrag und bekommt ihren
+    /// Schlüssel nicht noch einmal.
     /// </summary>
     public static class ClientRegistry
     {
@@ -500,9 +500,9 @@ namespace RelayCore
         }
 
         /// <summary>
-        /// Findet die Kennung oder legt einen neuen Eintrag an. Gibt den Eintrag zurück
+        /// Legt einen neuen Eintrag an, wenn die Kennung noch unbekannt ist. Gibt den Eintrag zurück
         /// und in <paramref name="created"/>, ob er NEU ist. Null mit <paramref name="error"/> bei ungültigen
-        /// Feldern (die Liste wird dann NICHT geändert).
+        /// Feldern oder bekannter Kennung (die Liste wird dann NICHT geändert).
         /// </summary>
         public static Entry Register(List<Entry> list, string title, string author, string purpose,
                                      string description, string url, string exe, string ip,
@@ -517,8 +517,13 @@ namespace RelayCore
             for (int i = 0; i < list.Count; i++)
             {
                 Entry e = list[i];
+                // Bereits bekannt: der bestehende Schlüssel bleibt gültig, wird aber nicht noch
+                // einmal herausgegeben, sonst bekäme ihn jeder, der Titel und Autor kennt.
                 if (e != null && IdentityOf(e.title, e.author) == id)
-                    return e; // Bereits bekannt: bestehender Schlüssel bleibt gültig.
+                {
+                    error = "Kennung bereits registriert.";
+                    return null;
+                }
             }
             if (list.Count >= MaxEntries)
             {

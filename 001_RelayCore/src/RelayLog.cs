@@ -201,10 +201,10 @@ namespace RelayCore
                 taken.Add(l);
                 // Lines are bucketed by their own UTC date, so a line stamped before midnight goes
                 // to the previous day's file.
-                string path = prefix + l.Utc.ToString("yyyy-MM-dd") + ".log";
+                string path = prefix + l.Utc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ".log";
                 StringBuilder sb;
                 if (!buckets.TryGetValue(path, out sb)) { sb = new StringBuilder(); buckets[path] = sb; }
-                sb.Append(l.Utc.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append(" | ").Append(l.Text).Append("\r\n");
+                sb.Append(l.Utc.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)).Append(" | ").Append(l.Text).Append("\r\n");
             }
             // read-and-reset the drop counter so each flush that had gaps appends one marker line;
             // the next successful flush after the gap carries the count
@@ -212,10 +212,10 @@ namespace RelayCore
             if (d > 0L)
             {
                 DateTime nowU = DateTime.UtcNow;
-                string path = prefix + nowU.ToString("yyyy-MM-dd") + ".log";
+                string path = prefix + nowU.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ".log";
                 StringBuilder sb;
                 if (!buckets.TryGetValue(path, out sb)) { sb = new StringBuilder(); buckets[path] = sb; }
-                sb.Append(nowU.ToString("yyyy-MM-dd HH:mm:ss.fff")).Append(" | LOG-DROP: ").Append(d).Append(" Zeilen im Kanal ").Append(label).Append(" verworfen (Warteschlange voll)\r\n");
+                sb.Append(nowU.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)).Append(" | LOG-DROP: ").Append(d).Append(" Zeilen im Kanal ").Append(label).Append(" verworfen (Warteschlange voll)\r\n");
             }
             if (buckets.Count == 0) return;
             try

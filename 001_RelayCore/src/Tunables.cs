@@ -100,8 +100,8 @@ namespace RelayCore {
             var d = Find(key);
             if (d == null) { error = "unbekannter Schluessel"; return false; }
             // The range check runs before rounding, so 0.4 for a 1..100 integer setting is
-            // rejected rather than rounded. NaN fails both comparisons and passes.
-            if (val < d.Min || val > d.Max) { error = "Wert ausserhalb " + d.Min.ToString(CultureInfo.InvariantCulture) + ".." + d.Max.ToString(CultureInfo.InvariantCulture); return false; }
+            // rejected rather than rounded. NaN is outside every range.
+            if (!(val >= d.Min && val <= d.Max)) { error = "Wert ausserhalb " + d.Min.ToString(CultureInfo.InvariantCulture) + ".." + d.Max.ToString(CultureInfo.InvariantCulture); return false; }
             // Math.Round uses banker's rounding: 2.5 becomes 2 and 3.5 becomes 4.
             if (d.IsInt) val = Math.Round(val);
             effective = val;

@@ -92,7 +92,7 @@ public class RoutingTests
         Assert.True(PinnedModels.Allows(pinned, ["llava"], "llava-13b"));
 
         var now = DateTime.UtcNow;
-        var warm = PinnedModels.ModelsToWarm(pinned, ["qwen3.8:1"], ["qwen3.8", "llava"], _ => null, now, TimeSpan.FromMinutes(5));
+        var warm = PinnedModels.ModelsToWarm(pinned, ["qwen3.8:1"], ["qwen3.8", "llava:7b"], _ => null, now, TimeSpan.FromMinutes(5));
         Assert.Equal(["llava"], warm);
         Assert.Empty(PinnedModels.ModelsToWarm(pinned, [], ["llava"], _ => now.AddMinutes(-1), now, TimeSpan.FromMinutes(5)));
     }

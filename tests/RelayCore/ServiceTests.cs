@@ -76,9 +76,10 @@ public class ServiceTests
         var first = ClientRegistry.Register(list, "Mein Tool", "Mia", "Tests", null, null, null, "10.0.0.1", T0, out var created, out var error);
         Assert.True(created);
         Assert.StartsWith("sk-", first.key);
-        var again = ClientRegistry.Register(list, " mein tool ", "MIA", "anders", null, null, null, "10.0.0.2", T0, out created, out _);
-        Assert.Same(first, again);
-        Assert.False(created);
+        // A known identity gets no second entry and not the existing key.
+        Assert.Null(ClientRegistry.Register(list, " mein tool ", "MIA", "anders", null, null, null, "10.0.0.2", T0, out created, out error));
+        Assert.Equal(("Kennung bereits registriert.", false), (error, created));
+        Assert.Same(first, Assert.Single(list));
         Assert.Null(ClientRegistry.Register(list, "x", "", "p", null, null, null, "", T0, out _, out error));
         Assert.Equal("Feld 'author' fehlt.", error);
 
@@ -98,6 +99,11 @@ public class ServiceTests
         var feed = JsonDocument.Parse(AdminJson.GameFeedJson([Route("old", 0, 200), Route("b", 20, 200), Route("a", 10, 502), Route("open", 30, 0)], since, _ => "owner")).RootElement;
         Assert.Equal(["a", "b"], feed.GetProperty("events").EnumerateArray().Select(e => e.GetProperty("jobId").GetString()));
         Assert.Equal(since + 20_000, feed.GetProperty("nextCursor").GetInt64());
+        // A route created before the cursor but finished after it still arrives.
+        var late = Route("late", 5, 200);
+        late.CompletedUtc = T0.AddSeconds(40);
+        feed = JsonDocument.Parse(AdminJson.GameFeedJson([late], since + 20_000, _ => "owner")).RootElement;
+        Assert.Equal(("late", since + 40_000), (feed.GetProperty("events")[0].GetProperty("jobId").GetString(), feed.GetProperty("nextCursor").GetInt64()));
 
         Assert.True(Tunables.TryValidate("MaxInflightPerClient", 12.6, out var effective, out _));
         Assert.Equal(13, effective);
