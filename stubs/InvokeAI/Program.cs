@@ -1,6 +1,6 @@
 // Stand-in for an InvokeAI server (an image-generation engine), for runs and tests on this machine
 // (127.0.0.1 only). It lists one installed main model (INVOKEAI_MODEL, "name:base"), takes image
-// uploads, and for each enqueued graph "renders" a blank PNG of the size its noise node asks for;
+// uploads (PNG or JPEG; anything else is refused with 415), and for each enqueued graph "renders" a blank PNG of the size its noise node asks for;
 // the queue item completes on its second poll.
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
@@ -22,8 +22,12 @@ app.MapPost("/api/v1/images/upload", async (HttpRequest request) =>
     var form = await request.ReadFormAsync();
     using var data = new MemoryStream();
     await form.Files[0].CopyToAsync(data);
+    var bytes = data.ToArray();
+    // Like InvokeAI, it takes only what opens as an image (PNG or JPEG here).
+    if (!bytes.AsSpan().StartsWith((byte[])[0x89, (byte)'P', (byte)'N', (byte)'G']) && !bytes.AsSpan().StartsWith((byte[])[0xFF, 0xD8]))
+        return Results.Json(new { detail = "Failed to create image" }, statusCode: 415);
     var name = $"upload-{Interlocked.Increment(ref next)}.png";
-    images[name] = data.ToArray();
+    images[name] = bytes;
     return Results.Json(new { image_name = name });
 });
 app.MapPost("/api/v1/queue/default/enqueue_batch", async (HttpRequest request) =>

@@ -27,7 +27,7 @@ public class OperationsTests
         await http.PostAsync(api + "?action=push&what=modelmap", new StringContent("{\"etag\":\"m1\",\"map\":{\"gpt-4o\":\"qwen\"}}"));
 
         var db = new DatabaseManager(dir.Path);
-        db.SaveCustomer(new CustomerAccount { Id = "c1", Name = "Kunde", ApiKey = "k", BackendUrl = lmStudio.BaseUrl });
+        db.SaveCustomer(new CustomerAccount { Id = "c1", Name = "Kunde", ApiKey = "sk-kunde", BackendUrl = lmStudio.BaseUrl });
         var tracker = new ConnectionTracker();
         tracker.RegisterConnection("c1", "Kunde", "/team", 1);
         var config = new ConfigOverrideStore();
@@ -44,6 +44,7 @@ public class OperationsTests
             Assert.Equal("qwen/qwen3.6-35b-a3b", report["models"]![0]!["id"]!.GetValue<string>());
             Assert.Equal("not-loaded", report["models"]![0]!["state"]!.GetValue<string>());
             Assert.Null(report["recentRequests"]);
+            Assert.DoesNotContain("sk-kunde", report.ToJsonString());
             Assert.False(config.Current().Customers["c1"].Enabled);
             Assert.Equal("qwen", categories.Current()!.Categories["chat"].Single().Model);
             Assert.Equal("qwen", modelMap.Resolve("gpt-4o"));
@@ -150,6 +151,9 @@ public class ImageTests
 
         var inpaint = await adapter.GenerateAsync(invoke.BaseUrl, "key", "/v1/images/edits", $"{{\"prompt\":\"p\",\"size\":\"64x64\",\"image\":\"{png}\",\"mask\":\"{png}\"}}", CancellationToken.None);
         Assert.True(inpaint.IsSuccessStatusCode);
+        // An input image the server refuses fails the request instead of drawing without it.
+        var refused = await adapter.GenerateAsync(invoke.BaseUrl, "key", "/v1/images/edits", "{\"prompt\":\"p\",\"image\":\"aGFsbG8=\"}", CancellationToken.None);
+        Assert.Equal(502, (int)refused.StatusCode);
 
         var invalid = await adapter.GenerateAsync(invoke.BaseUrl, "key", "/v1/images/edits", $"{{\"prompt\":\"p\",\"mask\":\"{png}\"}}", CancellationToken.None);
         Assert.Equal(400, (int)invalid.StatusCode);

@@ -35,7 +35,8 @@ public class RequestPathTests
     {
         using var dir = new TempDir();
         var db = new DatabaseManager(dir.Path);
-        db.SaveKeywordMappings("c1", [new KeywordMapping { CustomerId = "c1", OriginalPattern = "Acme", Replacement = "Widget" }]);
+        db.SaveKeywordMappings("c1", [new KeywordMapping { CustomerId = "c1", OriginalPattern = "Acme", Replacement = "Widget" },
+            new KeywordMapping { CustomerId = "c1", OriginalPattern = "Muster AG", Replacement = "Firma X" }]);
         // An upstream whose answer lists terms the way a model does: fenced, one entry without an original.
         await using var upstream = WebApplication.Create();
         upstream.Urls.Add("http://127.0.0.1:0");
@@ -50,6 +51,7 @@ public class RequestPathTests
         var body = anonymizer.AnonymizeJsonBody("{\"model\":\"Acme\",\"messages\":[{\"role\":\"user\",\"content\":\"Acme und Acmes\"}]}", "c1");
         Assert.Equal("{\"model\":\"Acme\",\"messages\":[{\"role\":\"user\",\"content\":\"Widget und Acmes\"}]}", body);
         Assert.Equal("Acme sagt hallo", anonymizer.Deanonymize("Widget sagt hallo", "c1"));
+        Assert.Equal("Muster AG zahlt", anonymizer.Deanonymize("Firma X zahlt", "c1"));
 
         // The scan sends the sample with the key and turns the listed terms into the customer's mappings.
         var found = (await anonymizer.ScanAndSuggestKeywords("Mia arbeitet bei Acme.", "c1", "key")).Single();
@@ -142,12 +144,23 @@ public class RequestPathTests
         Assert.False(new QuotaManager().CheckQuota(reloaded, out var reason));
         Assert.Equal("Daily request quota exceeded (2)", reason);
         Assert.True(db.DeleteCustomer("c2"));
+        // Usage updates that run at once all count, and a key stays found while its account is rewritten.
+        Parallel.For(0, 40, _ => db.UpdateQuotaUsage("c1", 1, 10));
+        Assert.Equal(42, db.GetCustomer("c1")!.DailyRequestsUsed);
+        var saving = Task.Run(() => { for (var i = 0; i < 200; i++) db.SaveCustomer(reloaded); });
+        while (!saving.IsCompleted) Assert.True(db.ApiKeyExists("k1"));
 
         var queue = new PrioritizationService();
         queue.Enqueue("low", 5, _ => { });
         queue.Enqueue("high", 1, _ => { });
         Assert.Equal("high", queue.DequeueNext()!.CustomerId);
         Assert.Equal(1, queue.GetPendingCount("low"));
+        // No item is lost when its queue empties while it is added.
+        var taken = 0;
+        var producer = Task.Run(() => { for (var i = 0; i < 20_000; i++) { queue.Enqueue("burst", 1, _ => { }); Thread.SpinWait(200); } });
+        while (!producer.IsCompleted) if (queue.DequeueNext() is { CustomerId: "burst" }) taken++;
+        while (queue.DequeueNext() is { } left) if (left.CustomerId == "burst") taken++;
+        Assert.Equal(20_000, taken);
     }
 
     [Fact]

@@ -397,8 +397,8 @@ Text to analyze:
     /// <summary>
     /// Applies the casing shape of the matched text to the replacement, e.g. "ACME" gives "WIDGET"
     /// and "Acme" gives "Widget". One-letter input skips the upper and lower rules and falls to the
-    /// Title Case rule, so "A" still gets a capitalized replacement. Mixed case such as "aCME"
-    /// returns the replacement unchanged.
+    /// Title Case rule, so "A" still gets a capitalized replacement. Mixed case such as "aCME" or
+    /// "Muster AG" returns the replacement unchanged, so it comes back as it was written.
     /// </summary>
     public static string PreserveCase(string original, string replacement)
     {
@@ -412,8 +412,8 @@ Text to analyze:
         if (original == original.ToLowerInvariant() && original.Length > 1)
             return replacement.ToLowerInvariant();
 
-        // Title Case input (first letter upper) -> first letter upper replacement.
-        if (original.Length > 0 && char.IsUpper(original[0]))
+        // Title Case input (first letter upper, rest lower) -> first letter upper replacement.
+        if (original.Length > 0 && char.IsUpper(original[0]) && original[1..] == original[1..].ToLowerInvariant())
             return char.ToUpper(replacement[0]) + replacement[1..].ToLowerInvariant();
 
         return replacement;

@@ -69,28 +69,33 @@ public class ConnectionTracker
             conn.LastTransport = transport;
             conn.LastTranscriptRelativePath = transcriptRelativePath;
             conn.LastTranscriptFullPath = transcriptFullPath;
-            // Negative token counts are clamped to 0 so that the totals never decrease.
-            conn.TotalPromptTokens += Math.Max(0, promptTokens);
-            conn.TotalCompletionTokens += Math.Max(0, completionTokens);
-            conn.TotalCachedTokens += Math.Max(0, cachedTokens);
-
-            if (success)
+            // Requests of one customer finish concurrently: the counters and the running mean
+            // are updated under the entry's lock, so no increment is lost.
+            lock (conn)
             {
-                conn.CompletedRequests++;
-                if (conn.CompletedRequests > 1)
+                // Negative token counts are clamped to 0 so that the totals never decrease.
+                conn.TotalPromptTokens += Math.Max(0, promptTokens);
+                conn.TotalCompletionTokens += Math.Max(0, completionTokens);
+                conn.TotalCachedTokens += Math.Max(0, cachedTokens);
+
+                if (success)
                 {
-                    // Running mean over successful requests only. Example: average 100 ms after 3
-                    // requests, then a 200 ms request gives (100*3+200)/4 = 125 ms.
-                    conn.AvgLatencyMs = ((conn.AvgLatencyMs * (conn.CompletedRequests - 1)) + latencyMs) / conn.CompletedRequests;
+                    conn.CompletedRequests++;
+                    if (conn.CompletedRequests > 1)
+                    {
+                        // Running mean over successful requests only. Example: average 100 ms after 3
+                        // requests, then a 200 ms request gives (100*3+200)/4 = 125 ms.
+                        conn.AvgLatencyMs = ((conn.AvgLatencyMs * (conn.CompletedRequests - 1)) + latencyMs) / conn.CompletedRequests;
+                    }
+                    else
+                    {
+                        conn.AvgLatencyMs = latencyMs;
+                    }
                 }
                 else
                 {
-                    conn.AvgLatencyMs = latencyMs;
+                    conn.FailedRequests++;
                 }
-            }
-            else
-            {
-                conn.FailedRequests++;
             }
 
             NotifyUpdate();

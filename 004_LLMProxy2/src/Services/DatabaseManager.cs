@@ -92,33 +92,35 @@ public class DatabaseManager
     }
 
     /// <summary>
-    /// Read, modify and save are not done under one lock. Two concurrent updates for the same
-    /// customer can overwrite each other's counts.
+    /// Read, modify and save run under one lock, so concurrent updates for the same customer
+    /// add up. False when the customer is unknown or the usage could not be saved.
     /// </summary>
-    public void UpdateQuotaUsage(string customerId, int requestCount, long tokenCount)
+    public bool UpdateQuotaUsage(string customerId, int requestCount, long tokenCount)
     {
-        var customer = GetCustomer(customerId);
-        if (customer == null) return;
-
-        var today = DateTime.UtcNow.Date;
-        // The reset happens on the first update of a new UTC day, so the counters hold today's
-        // usage only after this check.
-        if (customer.LastResetDate < today)
+        lock (_lock)
         {
-            customer.DailyTokensUsed = 0;
-            customer.DailyRequestsUsed = 0;
-            customer.LastResetDate = today;
-        }
+            var customer = GetCustomer(customerId);
+            if (customer == null) return false;
 
-        customer.DailyTokensUsed += tokenCount;
-        customer.DailyRequestsUsed += requestCount;
-        customer.LastRequestTime = DateTime.UtcNow;
-        SaveCustomer(customer);
+            var today = DateTime.UtcNow.Date;
+            // The reset happens on the first update of a new UTC day, so the counters hold today's
+            // usage only after this check.
+            if (customer.LastResetDate < today)
+            {
+                customer.DailyTokensUsed = 0;
+                customer.DailyRequestsUsed = 0;
+                customer.LastResetDate = today;
+            }
+
+            customer.DailyTokensUsed += tokenCount;
+            customer.DailyRequestsUsed += requestCount;
+            customer.LastRequestTime = DateTime.UtcNow;
+            return SaveCustomer(customer);
+        }
     }
 
     /// <summary>
-    /// Mutates the passed object on a day change but does not save it. It reports not over quota
-    /// for the first check of a new day.
+    /// Mutates the passed object on a day change but does not save it.
     /// </summary>
     public bool IsOverQuota(CustomerAccount customer)
     {
@@ -128,7 +130,6 @@ public class DatabaseManager
             customer.DailyTokensUsed = 0;
             customer.DailyRequestsUsed = 0;
             customer.LastResetDate = today;
-            return false;
         }
         // Reaching the quota exactly already counts as over, so a quota of 0 blocks every request.
         return customer.DailyTokensUsed >= customer.DailyTokenQuota ||
@@ -173,7 +174,9 @@ public class DatabaseManager
     /// </summary>
     private CustomerAccount? LoadCustomerFromFile(string path)
     {
-        var json = File.ReadAllText(path);
+        // Read under the save lock, so a file being rewritten is never read half written.
+        string json;
+        lock (_lock) json = File.ReadAllText(path);
         var customer = JsonSerializer.Deserialize<CustomerAccount>(json);
         if (customer == null) return null;
 

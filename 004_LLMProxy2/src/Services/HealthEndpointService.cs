@@ -57,11 +57,12 @@ public class HealthEndpointService
     {
         while (_listener?.IsListening == true)
         {
+            HttpListenerContext? ctx = null;
             try
             {
                 // Stop makes a pending GetContextAsync throw, and the two catches below end the
                 // loop on those exceptions.
-                var ctx = await _listener.GetContextAsync();
+                ctx = await _listener.GetContextAsync();
                 if (ctx.Request.HttpMethod == "GET" && ctx.Request.Url?.AbsolutePath == "/health")
                 {
                     var response = _metrics.GetSnapshot(
@@ -85,7 +86,11 @@ public class HealthEndpointService
             { break; }
             catch (ObjectDisposedException)
             { break; }
-            catch { }
+            catch
+            {
+                // A request whose answer failed is ended with 500 instead of being left open.
+                try { if (ctx != null) { ctx.Response.StatusCode = 500; ctx.Response.Close(); } } catch { }
+            }
         }
     }
 }

@@ -529,7 +529,11 @@ public sealed class InvokeAiAdapter
         using var req = new HttpRequestMessage(HttpMethod.Post, uploadUrl) { Content = form };
         AddKey(req, key);
         using var resp = await _http.SendAsync(req, ct);
-        using var doc = JsonDocument.Parse(await resp.Content.ReadAsStringAsync(ct));
+        var json = await resp.Content.ReadAsStringAsync(ct);
+        // A refused upload fails the request instead of leaving the graph without its input image.
+        if ((int)resp.StatusCode >= 400)
+            throw new Exception($"images/upload HTTP {(int)resp.StatusCode}: {Trunc(json, 400)}");
+        using var doc = JsonDocument.Parse(json);
         // A response without image_name yields an empty string, not an exception.
         return Str(doc.RootElement, "image_name", "");
     }

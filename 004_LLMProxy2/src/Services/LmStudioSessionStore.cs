@@ -68,15 +68,19 @@ public sealed class LmStudioSessionStore
             },
             (_, entry) =>
             {
-                // Tokens counted before this turn are reported as cached only when the turn
-                // continued the session; a restart resets the total to this turn's tokens.
-                cachedTokens = continued ? Math.Max(0, entry.CumulativePromptTokens) : 0;
-                entry.ResponseId = responseId;
-                entry.LastUpdatedUtc = DateTime.UtcNow;
-                entry.CumulativePromptTokens = continued
-                    ? Math.Max(0, entry.CumulativePromptTokens) + Math.Max(0, promptTokens)
-                    : Math.Max(0, promptTokens);
-                return entry;
+                // Concurrent turns of one session update the shared entry one at a time.
+                lock (entry)
+                {
+                    // Tokens counted before this turn are reported as cached only when the turn
+                    // continued the session; a restart resets the total to this turn's tokens.
+                    cachedTokens = continued ? Math.Max(0, entry.CumulativePromptTokens) : 0;
+                    entry.ResponseId = responseId;
+                    entry.LastUpdatedUtc = DateTime.UtcNow;
+                    entry.CumulativePromptTokens = continued
+                        ? Math.Max(0, entry.CumulativePromptTokens) + Math.Max(0, promptTokens)
+                        : Math.Max(0, promptTokens);
+                    return entry;
+                }
             });
         // A session seen for the first time always reports 0 cached tokens.
         return cachedTokens;

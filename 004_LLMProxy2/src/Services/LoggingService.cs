@@ -19,8 +19,7 @@ public class LoggingService
     {
         _enabled = enabled;
         _logDir = Path.Combine(basePath ?? AppDomain.CurrentDomain.BaseDirectory, "logs");
-        // The date is fixed at construction, so a process running past midnight keeps appending to
-        // the starting day's file.
+        // Each write takes the date anew, so a process running past midnight starts the next day's file.
         _dateStr = DateTime.Now.ToString("yyyy-MM-dd");
         if (_enabled) Cleanup();
     }
@@ -46,6 +45,7 @@ public class LoggingService
         {
             try
             {
+                _dateStr = DateTime.Now.ToString("yyyy-MM-dd");
                 var dir = Path.Combine(_logDir, category);
                 Directory.CreateDirectory(dir);
                 File.AppendAllText(Path.Combine(dir, _dateStr + ".log"), Serialize(data) + Environment.NewLine);

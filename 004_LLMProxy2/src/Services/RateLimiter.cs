@@ -35,20 +35,24 @@ public class RateLimiter(MetricsService? metrics = null)
     private class RateLimitBucket(int maxPerMinute)
     {
         private readonly int _maxPerMinute = maxPerMinute;
+        private readonly object _gate = new();
         private long _tokens = maxPerMinute;
         private long _lastRefillTicks = DateTime.UtcNow.Ticks;
 
         public bool TryConsume()
         {
-            Refill();
-            // The read and the decrement are separate steps, so two concurrent callers can both
-            // see one token and both consume it.
-            if (Interlocked.Read(ref _tokens) > 0)
+            // Refill, check and decrement run under one lock, so concurrent callers neither share
+            // the last token nor overwrite each other's counts.
+            lock (_gate)
             {
-                Interlocked.Decrement(ref _tokens);
-                return true;
+                Refill();
+                if (Interlocked.Read(ref _tokens) > 0)
+                {
+                    Interlocked.Decrement(ref _tokens);
+                    return true;
+                }
+                return false;
             }
-            return false;
         }
 
         private void Refill()
@@ -101,12 +105,9 @@ public class QuotaManager
             customer.DailyTokensUsed = 0;
             customer.DailyRequestsUsed = 0;
             customer.LastResetDate = today;
-            // The first check on a new UTC day clears the counters and allows the request before
-            // any quota comparison, even with a zero quota.
-            return true;
         }
 
-        // A quota of zero or less blocks every request except the first one after a daily reset.
+        // A quota of zero or less blocks every request.
         if (customer.DailyRequestsUsed >= customer.DailyRequestQuota)
         {
             reason = $"Daily request quota exceeded ({customer.DailyRequestQuota})";
@@ -127,10 +128,11 @@ public class QuotaManager
 public class PrioritizationService
 {
     private readonly ConcurrentDictionary<string, ConcurrentQueue<PrioritizedRequest>> _queues = new();
+    private readonly object _lock = new();
 
     public void Enqueue(string customerId, int priority, Action<PrioritizedRequest> request)
     {
-        _queues.GetOrAdd(customerId, _ => new ConcurrentQueue<PrioritizedRequest>()).Enqueue(new PrioritizedRequest
+        lock (_lock) _queues.GetOrAdd(customerId, _ => new ConcurrentQueue<PrioritizedRequest>()).Enqueue(new PrioritizedRequest
         {
             CustomerId = customerId,
             Priority = priority,
@@ -157,10 +159,11 @@ public class PrioritizationService
 
         if (selected.Value.TryDequeue(out var request))
         {
-            // Removing an emptied queue can race with a concurrent Enqueue to that same queue,
-            // dropping the item just added.
-            if (selected.Value.IsEmpty)
-                _queues.TryRemove(selected.Key, out _);
+            // An emptied queue is removed under the lock Enqueue takes, so an item added meanwhile
+            // keeps its queue.
+            lock (_lock)
+                if (selected.Value.IsEmpty)
+                    _queues.TryRemove(selected.Key, out _);
             return request;
         }
         return null;

@@ -202,7 +202,8 @@ public class StatusReporterService
                 Pending = c.PendingRequests, Completed = c.CompletedRequests, Failed = c.FailedRequests,
                 AvgLatencyMs = (int)Math.Round(c.AvgLatencyMs), TotalTokens = c.TotalTokens,
                 LastPath = c.LastPath, LastStatus = c.LastStatusCode,
-                Backend = cust?.BackendType ?? "", BackendModel = cust?.BackendModel ?? "", ApiKey = cust?.ApiKey ?? ""
+                // The customer's API key stays on this machine: the report goes to an outside server.
+                Backend = cust?.BackendType ?? "", BackendModel = cust?.BackendModel ?? ""
             });
         }
         report.Models = CollectModels(customers);
