@@ -553,7 +553,7 @@ public sealed partial class MainWindow : Window, IDisposable
             }
             else if (!AutomaticUpdatesSupported)
             {
-                _updateInfo.Text = InstallationUpdateMode == "package-manager"
+                _updateInfo.Text = PublishedInstall
                     ? $"Version {_availableUpdate.Version} ist verfügbar. Das neue Paket auf der BRIRARO-Seite herunterladen und installieren."
                     : $"Version {_availableUpdate.Version} ist verfügbar. Diese Entwicklungsversion wird manuell aktualisiert.";
             }

@@ -31,8 +31,8 @@ public sealed class BrowserAuthorization : IDesktopAuthorization
             {
                 await using var stream = client.GetStream();
                 using var reader = new StreamReader(stream, Encoding.ASCII, false, 1024, true);
-                // Anything but a three-part GET with a target of at most 8192 characters is
-                // dropped without a reply.
+                // Anything but a three-part GET with a target of at most 8192 characters, or a
+                // target that is no URI, is dropped without a reply.
                 var requestLine = await reader.ReadLineAsync(requestCt.Token); var parts = requestLine?.Split(' '); if (parts is not { Length: 3 } || parts[0] != "GET" || parts[1].Length > 8192) continue;
                 var target = new Uri(new Uri(redirectUri), parts[1]); var query = HttpUtility.ParseQueryString(target.Query); var isValid = target.AbsolutePath == "/callback" && query["state"] == expectedState; var code = query["code"]; var error = query["error"];
                 var body = isValid && !string.IsNullOrWhiteSpace(code) && string.IsNullOrWhiteSpace(error) ? "Angemeldet. Du kannst dieses Fenster schliessen und zum BRIRARO Connector zurückkehren." : "Diese Anmeldung konnte nicht übernommen werden. Kehre zum BRIRARO Connector zurück.";
@@ -49,6 +49,7 @@ public sealed class BrowserAuthorization : IDesktopAuthorization
             }
             catch (OperationCanceledException) when (!innerCt.IsCancellationRequested) { }
             catch (IOException) { }
+            catch (UriFormatException) { }
         }
     }
 }

@@ -144,7 +144,8 @@ public class DatabaseManager
         if (!File.Exists(file)) return new List<KeywordMapping>();
         try
         {
-            var json = File.ReadAllText(file);
+            string json;
+            lock (_lock) json = File.ReadAllText(file);
             return JsonSerializer.Deserialize<List<KeywordMapping>>(json) ?? new List<KeywordMapping>();
         }
         catch { return new List<KeywordMapping>(); }
