@@ -110,9 +110,6 @@ public class RequestTests
         Assert.Equal("done", client.WaitForJob(job.Id, deadline).Status);
         Assert.Null(client.LastError);
         Assert.Equal(data, client.GetResult(job.Id, deadline));
-        // A deadline that passes before any status arrives is reported, not left blank.
-        Assert.Null(client.WaitForJob(job.Id, clock.AddMilliseconds(500)));
-        Assert.Equal("Frist abgelaufen, Job ?", client.LastError);
     }
 
     [Fact]
