@@ -1,7 +1,7 @@
 // Stand-in for an InvokeAI server (an image-generation engine), for runs and tests on this machine
 // (127.0.0.1 only). It lists one installed main model (INVOKEAI_MODEL, "name:base"), takes image
-// uploads (PNG or JPEG; anything else is refused with 415), and for each enqueued graph "renders" a blank PNG of the size its noise node asks for;
-// the queue item completes on its second poll.
+// uploads (PNG or JPEG; anything else is refused with 415), and for each enqueued graph "renders"
+// a blank PNG of the size its noise node asks for; the queue item completes on its second poll.
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.IO.Compression;

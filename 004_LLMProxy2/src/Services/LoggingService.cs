@@ -12,15 +12,12 @@ public class LoggingService
     private readonly string _logDir;
     private readonly bool _enabled;
     private readonly object _lock = new();
-    private string _dateStr;
     public event Action<string>? OnLogMessage;
 
     public LoggingService(bool enabled, string? basePath = null)
     {
         _enabled = enabled;
         _logDir = Path.Combine(basePath ?? AppDomain.CurrentDomain.BaseDirectory, "logs");
-        // Each write takes the date anew, so a process running past midnight starts the next day's file.
-        _dateStr = DateTime.Now.ToString("yyyy-MM-dd");
         if (_enabled) Cleanup();
     }
 
@@ -45,10 +42,11 @@ public class LoggingService
         {
             try
             {
-                _dateStr = DateTime.Now.ToString("yyyy-MM-dd");
                 var dir = Path.Combine(_logDir, category);
                 Directory.CreateDirectory(dir);
-                File.AppendAllText(Path.Combine(dir, _dateStr + ".log"), Serialize(data) + Environment.NewLine);
+                // The date is taken at each write, so a process running past midnight starts the
+                // next day's file.
+                File.AppendAllText(Path.Combine(dir, DateTime.Now.ToString("yyyy-MM-dd") + ".log"), Serialize(data) + Environment.NewLine);
             }
             catch { }
         }
