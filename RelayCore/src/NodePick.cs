@@ -6,7 +6,7 @@ using System.Text;
 namespace RelayCore
 {
     /// <summary>
-    /// W71: the node-selection endgame -- EVERY bias that was applied by mutating a node's score
+    /// The node-selection endgame -- EVERY bias that was applied by mutating a node's score
     /// before Score (affinity, capacity preference) had the same flaw it kept rediscovering:
     /// boost a busy node and you just deepen its queue. The fix: candidates compete exactly as
     /// before, and ONLY THEN is there one escape -- the chosen winner is busy, a free node is
@@ -17,7 +17,7 @@ namespace RelayCore
     public static class NodePick
     {
         /// <summary>
-        /// W75 step 4 (refined C): symmetric containment for the prefill learn-match. Per-node rows
+        /// Symmetric containment for the prefill learn-match. Per-node rows
         /// are keyed under the configured node name, while model ids are whatever the backend
         /// serves. The original `loaded.contains(key)` only ever worked for keys that happened to be
         /// literal substrings of the id (e.g. "gemma" because Qwen-GEMMA...). Match tolerates either
@@ -33,7 +33,7 @@ namespace RelayCore
         }
 
         /// <summary>
-        /// W81: building of the learn key (node|pattern). The hardware name is taken as configured,
+        /// Building of the learn key (node|pattern). The hardware name is taken as configured,
         /// the pattern is lower-cased to match ContainsEitherWay's lower-cased input.
         /// This key scopes the ctx.fail learn: it must be the same whether it is formed at the first
         /// failure or computed later at prefill structurization, i.e. hardware and CATEGORY are part.
@@ -46,7 +46,7 @@ namespace RelayCore
         }
 
         /// <summary>
-        /// W81 (S1): entries expire. The learn map is in-memory and resets on restart, so the TTL
+        /// Entries expire. The learn map is in-memory and resets on restart, so the TTL
         /// is about plausible enforcement over a long uptime, not persistence. Hardware that TTL
         /// ago could not absorb more is retried as-is: if the card got a driver update or an
         /// eviction was rebooted, an old cap would otherwise hit the entire category forever.
@@ -60,7 +60,7 @@ namespace RelayCore
         }
 
         /// <summary>
-        /// W81 (S1): the merged learnedCap -- the minimum of the pattern cap from the failed
+        /// The merged learnedCap -- the minimum of the pattern cap from the failed
         /// request and the key-specific old value, with the same 8192 floor the downshift uses,
         /// and only while that old value is still fresh (TTL). A pure function: it receives the
         /// old value and its age, decides nothing itself.
@@ -81,7 +81,7 @@ namespace RelayCore
         }
 
         /// <summary>
-        /// W81 (L3): the upward half cares only about GROWTH. The map write has two call sites
+        /// The upward half cares only about GROWTH. The map write has two call sites
         /// (immediate failure and prefill structurization), and the structured call may be
         /// smaller than the failed line that fed it; smaller structured calls MIN below the
         /// aggregate, which would lower the key's learned value and make the next failure cheaper
@@ -92,7 +92,7 @@ namespace RelayCore
             return ((((promptTokens) > (currentTokens)))) ? (true) : (false);
         }
 
-        /// <summary>W65: the per-component score breakdown for the Glass Panel -- each score term with its
+        /// <summary>The per-component score breakdown for the Glass Panel -- each score term with its
         /// basis, readable without the source.</summary>
         public static string BuildBreakdown(string node, Scoring.Result r, string perfDetail,
             bool loaded, int inflight, bool foreignBusy, string staleDetail,

@@ -4,7 +4,7 @@ namespace RelayCore
     /// Pure logic for the three-state 503 (ok / staleOk / stale). Kept free of NodeState so it can
     /// be unit-tested directly; NodeState wraps these helpers.
     ///
-    /// Pairing strategy (P-8 / W30, pattern after Ollama's scheduler.go): the server's loaded
+    /// Pairing strategy (pattern after Ollama's scheduler.go): the server's loaded
     /// context figure is consulted only while it is fresh; beyond the window the per-model
     /// prefillCap provides the static ceiling; if both are unavailable, admission passes through to
     /// the inference backend. A third state, "staleOk", makes this transparent to the client: outside

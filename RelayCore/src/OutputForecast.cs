@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace RelayCore
 {
     /// <summary>
-    /// MG-O (1.11): predicts the output length of a request. Models typically default
+    /// Predicts the output length of a request. Models typically default
     /// to 4096 with no other client value, while the measured distribution sits far
     /// lower - the difference frees real KV-cache capacity per node. Mirrors the
     /// prefill estimator's design: adapted to a high percentile with a safety factor,

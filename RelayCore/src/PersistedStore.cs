@@ -5,7 +5,7 @@ using System.Text;
 namespace RelayCore
 {
     /// <summary>
-    /// W56: uniform load/save shell for persisted state after the PrefillEstimator pattern
+    /// Uniform load/save shell for persisted state after the PrefillEstimator pattern
     /// (Json / File.Replace / throttle). Instance data stays in the respective snapshot class;
     /// the generic part only handles persisting it as one JSON file (atomic replace, throttled).
     /// </summary>

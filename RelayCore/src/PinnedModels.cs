@@ -42,7 +42,7 @@ namespace RelayCore
                 if (m == null) continue;
                 string t = m.Trim();
                 if (t.Length == 0) continue;
-                // defensive sanitation of a manual menu edit (W70): drop the very characters
+                // defensive sanitation of a manual menu edit: drop the very characters
                 // that can break the set string. Nothing legit in these ids contains them.
                 System.Text.StringBuilder sb = new System.Text.StringBuilder();
                 for (int ci = 0; ci < t.Length; ci++)
@@ -101,7 +101,7 @@ namespace RelayCore
             return false;
         }
 
-        /// <summary>W60, admin Pinned models: all pinned entries that are INSTALLED on that node, NOT loaded, and whose warm cooldown has expired -> the list to warm. installedIds/loadedIds are IDs as the backend lists them (exact or name:tag); a pinned entry counts as loaded per IsPinned. lastWarmUtc: per-entry last warm UTC or null.</summary>
+        /// <summary>Admin Pinned models: all pinned entries that are INSTALLED on that node, NOT loaded, and whose warm cooldown has expired -> the list to warm. installedIds/loadedIds are IDs as the backend lists them (exact or name:tag); a pinned entry counts as loaded per IsPinned. lastWarmUtc: per-entry last warm UTC or null.</summary>
         public static List<string> ModelsToWarm(IList<string> pinned, ICollection<string> loadedIds, ICollection<string> installedIds, Func<string, DateTime?> lastWarmUtc, DateTime nowUtc, TimeSpan cooldown)
         {
             List<string> outp = new List<string>();

@@ -3,7 +3,7 @@ using System;
 namespace RelayCore
 {
     /// <summary>
-    /// W53, pure presence logic: no calendar time, no Windows API. State: session start,
+    /// Pure presence logic: no calendar time, no Windows API. State: session start,
     /// last poll, cumulative runtime. A gap larger than the threshold
     /// counts as a break: the streak restarts, cumulative stays.
     /// </summary>

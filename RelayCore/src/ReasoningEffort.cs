@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace RelayCore
 {
     /// <summary>
-    /// W61: "minimal"/"high" -> "low"/"medium" in the prompt body, before forwarding.
+    /// "minimal"/"high" -> "low"/"medium" in the prompt body, before forwarding.
     /// WHY: DecService sends reasoning_effort "minimal"; measured on the backend (llama.cpp):
     /// minimal is interpreted as BUDGET 0 = reasoning off, while low still thinks.
     /// Consequence until now: decision calls without thinking, own messages measurably weaker.

@@ -9,7 +9,7 @@ using System.Threading;
 namespace RelayCore
 {
     /// <summary>
-    /// File routing for the logs channel (RL-1): request lines -> jumpserver_*.log, system lines ->
+    /// File routing for the logs channel: request lines -> jumpserver_*.log, system lines ->
     /// jumpserver-system_*.log, one file per day.
     /// </summary>
     public enum LogChannel { Request, System }
@@ -234,7 +234,7 @@ namespace RelayCore
             }
             catch (Exception ex)
             {
-                // RL-2: never crash the backend; count it, remember the last error, and put the
+                // Never crash the backend; count it, remember the last error, and put the
                 // lines back (in order) for the next attempt - best effort
                 Interlocked.Increment(ref _writeErrors);
                 _lastError = ex.Message;

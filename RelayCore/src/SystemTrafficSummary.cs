@@ -6,7 +6,7 @@ using System.Text;
 namespace RelayCore
 {
     /// <summary>
-    /// RL-5: aggregated system-channel traffic. Every system line (access, heartbeat, status,
+    /// Aggregated system-channel traffic. Every system line (access, heartbeat, status,
     /// poller) was logged 1:1, hundreds per minute in production. No poller or handler logic
     /// changes: lines that are not noteworthy are counted here and reported afterwards as one
     /// summary line per minute. A line is noteworthy (logged on its own) if it is slower than
