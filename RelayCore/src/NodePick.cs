@@ -29,7 +29,7 @@ namespace RelayCore
             // Ordinal and case-sensitive, so "Gemma" and "gemma" do not match here; either
             // argument null throws, and an empty argument matches anything because every string
             // contains "".
-            return ((((a.IndexOf(b, StringComparison.Ordinal) >= 0) || (b.IndexOf(a, StringComparison.Ordinal) >= 0))) ? (true) : (false));
+            return a.IndexOf(b, StringComparison.Ordinal) >= 0 || b.IndexOf(a, StringComparison.Ordinal) >= 0;
         }
 
         /// <summary>
@@ -42,7 +42,7 @@ namespace RelayCore
         {
             // No separator escaping: a node name that itself holds '|' yields a key that can
             // collide with another node and pattern pair.
-            return (((node) + ("|")) + (categoryPattern.ToLowerInvariant()));
+            return node + "|" + categoryPattern.ToLowerInvariant();
         }
 
         /// <summary>
@@ -56,7 +56,7 @@ namespace RelayCore
         {
             // A ttlHours of 0 expires every entry whose age is above zero, so nothing older than
             // an instant survives.
-            return ((((ageHours) > ((ttlHours)))) ? (true) : (false));
+            return ageHours > ttlHours;
         }
 
         /// <summary>
@@ -70,10 +70,10 @@ namespace RelayCore
             // 80 percent of the failed prompt with a floor of 8192; for example 20000 failed
             // tokens gives 16000, and 9000 gives 7200, which is raised to 8192. The int cast
             // truncates, so 10001 gives 8000, which is also floored.
-            int c = Math.Max(8192, (((int)((double)failedPromptTokens * 0.8))));
+            int c = Math.Max(8192, (int)(failedPromptTokens * 0.8));
             // The old value replaces c only when it is not larger and still fresh, so the result
             // is the minimum of the two; a stale or larger old value is ignored.
-            if (((((((hasOld) && ((oldTokens <= c)))) && ((oldAgeHours <= ttlHours)))) ? (true) : (false)))
+            if (hasOld && oldTokens <= c && oldAgeHours <= ttlHours)
             {
                 c = oldTokens;
             }
@@ -89,7 +89,7 @@ namespace RelayCore
         /// </summary>
         public static bool ShouldRaise(int promptTokens, int currentTokens)
         {
-            return ((((promptTokens) > (currentTokens)))) ? (true) : (false);
+            return promptTokens > currentTokens;
         }
 
         /// <summary>The per-component score breakdown for the Glass Panel -- each score term with its

@@ -18,7 +18,7 @@ namespace RelayCore
         {
             // Negative ages count as stale, so a clock running backwards does not make a snapshot
             // fresh; an age exactly equal to the maximum is still fresh.
-            return ((maxAgeSeconds <= 0) ? (true) : (((ageSeconds >= 0) && ((ageSeconds <= maxAgeSeconds)))));
+            return maxAgeSeconds <= 0 || (ageSeconds >= 0 && ageSeconds <= maxAgeSeconds);
         }
 
         /// <summary>
@@ -29,7 +29,7 @@ namespace RelayCore
         {
             // Only one source is consulted: when fresh, a missing loaded context gives 0 (no
             // limit) and never falls back to prefillCap.
-            return statusFresh ? ((((loadedContext) > (0))) ? (loadedContext) : (0)) : ((((prefillCap) > (0))) ? (prefillCap) : (0));
+            return statusFresh ? (loadedContext > 0 ? loadedContext : 0) : (prefillCap > 0 ? prefillCap : 0);
         }
     }
 }

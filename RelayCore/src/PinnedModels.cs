@@ -85,7 +85,7 @@ namespace RelayCore
             if (string.IsNullOrEmpty(id) || string.IsNullOrEmpty(pattern)) return false;
             string lid = id.ToLowerInvariant();
             string lpat = pattern.ToLowerInvariant();
-            return ((((lid.IndexOf(lpat, StringComparison.Ordinal) >= 0) || (lpat.IndexOf(lid, StringComparison.Ordinal) >= 0))) ? (true) : (false));
+            return lid.IndexOf(lpat, StringComparison.Ordinal) >= 0 || lpat.IndexOf(lid, StringComparison.Ordinal) >= 0;
         }
 
         /// <summary>A node is allowed for a pattern if at least one loaded model matches it AND is pinned (whitelist). Pure.</summary>
@@ -115,7 +115,7 @@ namespace RelayCore
                 // plus a ":tag".
                 if (loadedIds != null) foreach (string l in loadedIds) { if (IsPinned(new[] { p }, l)) { alreadyLoaded = true; break; } }
                 if (alreadyLoaded) continue;
-                DateTime? last = lastWarmUtc == null ? (DateTime?)null : lastWarmUtc(p);
+                DateTime? last = lastWarmUtc == null ? null : lastWarmUtc(p);
                 // A null last-warm time counts as never warmed; an entry still inside its cooldown
                 // is skipped.
                 if (last.HasValue && (nowUtc - last.Value) < cooldown) continue;

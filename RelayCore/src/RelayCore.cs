@@ -51,14 +51,14 @@ namespace RelayCore
                 LastError = "Upload-Start: Antwort ohne upload_id"; return null;
             }
 
-            long cs = up.ChunkSize > 0 ? up.ChunkSize : 4194304L;
+            long cs = up.ChunkSize > 0 ? up.ChunkSize : CanvioExternal.DefaultChunkSize;
             int total = up.TotalChunks > 0 ? up.TotalChunks
                         : CanvioExternal.ChunkCount(data.Length, cs);
             string basePath = "/uploads/" + Uri.EscapeDataString(up.UploadId);
             int pos = 0, chunkTries = 0, resyncs = 0;
             while (pos < total)
             {
-                long off = (long)pos * cs;
+                long off = pos * cs;
                 int len = (int)Math.Min(cs, data.Length - off);
                 if (len < 0) len = 0;
                 byte[] part = new byte[len];
@@ -187,7 +187,7 @@ namespace RelayCore
         }
         private string Fail(string step, CanvioResponse r)
         {
-            int? code; string err = r.Status != 0 ? CanvioExternal.ParseError(r.Text, out code) : (r.TransportError ?? "keine Antwort");
+            string err = r.Status != 0 ? CanvioExternal.ParseError(r.Text, out _) : (r.TransportError ?? "keine Antwort");
             LastError = step + ": " + (r.Status == 0 ? "" : "HTTP " + r.Status + (err != null ? " " : "")) + err;
             return null;
         }

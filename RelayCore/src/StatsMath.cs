@@ -50,7 +50,7 @@ namespace RelayCore {
             // Pruning runs only once the map exceeds the window by 6 buckets, and then removes
             // every bucket older than the window.
             if (buckets.Count > windowHours + 6) {
-                long cutoff = key - ((long)windowHours * 3600000L);
+                long cutoff = key - windowHours * 3600000L;
                 List<long> drop = null;
                 foreach (long k in buckets.Keys) if (k < cutoff) { if (drop == null) drop = new List<long>(); drop.Add(k); }
                 if (drop != null) foreach (long k in drop) buckets.Remove(k);
