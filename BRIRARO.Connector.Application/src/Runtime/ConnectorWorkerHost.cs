@@ -25,7 +25,6 @@ public sealed class ConnectorWorkerHost(IHardwareInfo hardware, IIdleProbe idle,
     private CancellationTokenSource? _polling;
     private Task? _loop;
     private TranscriptService? _transcripts;
-    private ConnectorSession? _session;
     private volatile GateDecision _decision = new(false, GateState.Off, false, PauseReason.Disabled);
     private volatile bool _backoff;
     private bool _promptLogging;
@@ -63,7 +62,6 @@ public sealed class ConnectorWorkerHost(IHardwareInfo hardware, IIdleProbe idle,
         var nodeDir = Path.Combine(runtimeRoot ?? Path.Combine(dataDir, "runtime"), session.NodeId);
         _transcripts = new TranscriptService(nodeDir, _promptLogging);
         TranscriptDirectory = Path.Combine(nodeDir, "transcripts");
-        _session = session;
         SetMode(mode);
         _backoff = false;
         ProblemDescription = null;

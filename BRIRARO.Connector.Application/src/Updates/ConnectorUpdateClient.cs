@@ -64,8 +64,7 @@ public sealed class ConnectorUpdateClient(HttpClient http)
             }
             catch (InvalidDataException) { File.Delete(destination); File.Delete(destination + ".sha256"); }
         }
-        var provisioning = new ProvisioningOptions();
-        var transfer = new ResumableDownload(http, provisioning);
+        var transfer = new ResumableDownload(http, new ProvisioningOptions());
         // The partial file may carry over from an earlier run, which is why it is verified again
         // here before it replaces the destination.
         await transfer.FetchAsync(update.Package.Url.AbsoluteUri, partial, update.Package.SizeBytes, update.Package.Sha256, progress, ct);

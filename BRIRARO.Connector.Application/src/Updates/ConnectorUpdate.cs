@@ -1,9 +1,4 @@
 using System;
-using System.IO.Compression;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Security.Principal;
-using System.Text.Json;
 
 namespace BRIRARO.Connector.Application.Updates;
 
