@@ -15,5 +15,5 @@ if [ "$1" = --zip ]; then
 fi
 version=$1; target=$(realpath -m "$2/BRIRARO.Connector-$1")
 cd "$(dirname "$0")/.."
-dotnet publish 003_BRIRAROConnector/BRIRARO.Connector.csproj -c Release -r linux-x64 --self-contained -p:Version="$version" -o "$target" -v q -nologo
+dotnet publish BRIRARO.Connector/BRIRARO.Connector.csproj -c Release -r linux-x64 --self-contained -p:Version="$version" -o "$target" -v q -nologo
 printf '{"product":"briraro-connector","platform":"linux-x64","version":"%s","updateMode":"portable"}\n' "$version" > "$target/briraro-package.json"

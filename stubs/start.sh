@@ -33,4 +33,4 @@ if [ -n "${CONNECTOR:-}" ]; then
   beside=$(dirname "$(dirname "$(realpath "$CONNECTOR")")")
   while running_from "$beside"; do sleep 1; done
   exit $status
-else dotnet run --project 003_BRIRAROConnector -- "$@"; fi
+else dotnet run --project BRIRARO.Connector -- "$@"; fi

@@ -141,7 +141,7 @@ public class ImageTests
         using var invoke = new InvokeAiHost("SDXL Test:sdxl");
         using var http = new HttpClient();
         var adapter = new InvokeAiAdapter(http, _ => { });
-        var png = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(FleetHost.Repo, "003_BRIRAROConnector", "Assets", "Status", "base", "connector-app-base-64.png")));
+        var png = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(FleetHost.Repo, "BRIRARO.Connector", "Assets", "Status", "base", "connector-app-base-64.png")));
 
         var txt2img = await adapter.GenerateAsync(invoke.BaseUrl, "key", "/v1/images/generations", "{\"prompt\":\"ein Leuchtturm\",\"size\":\"96x64\",\"n\":2}", CancellationToken.None);
         var images = JsonNode.Parse(await txt2img.Content.ReadAsStringAsync())!["data"]!.AsArray();
