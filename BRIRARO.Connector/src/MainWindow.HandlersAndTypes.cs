@@ -56,8 +56,7 @@ public sealed partial class MainWindow : Window, IDisposable
     /// </summary>
     private sealed class DirectProgress<T>(Action<T> report) : IProgress<T>
     {
-        private readonly Action<T> reporter = report;
-        public void Report(T value) => reporter(value);
+        public void Report(T value) => report(value);
     }
 
     private sealed record PreviewDriveInfo(string Name, long Free, long Total);

@@ -1,55 +1,27 @@
 using LLMProxy2.Models;
-
 using Avalonia;
-
 using Avalonia.Automation;
-
 using Avalonia.Controls;
-
 using Avalonia.Controls.Primitives;
-
 using Avalonia.Input;
-
 using Avalonia.Layout;
-
 using Avalonia.Media;
-
 using BRIRARO.Connector.Controls;
-
 using BRIRARO.Connector.Application.Accounts;
 using BRIRARO.Connector.Application.Setup;
 using BRIRARO.Connector.Application.Status;
 using BRIRARO.Connector.Platform;
-
 using System;
-
-
-
-
-
 using System.IO;
-
 using System.Linq;
-
 using System.Net.Http;
-
 using System.Net.Http.Json;
-
 using System.Runtime.InteropServices;
-
-
 using System.Text.Json;
-
-
-
 using Avalonia.Interactivity;
-
 using Avalonia.Threading;
-
 using Avalonia.Controls.Templates;
-
 using Avalonia.Controls.ApplicationLifetimes;
-
 using Ui = BRIRARO.Connector.Controls.Ui;
 
 namespace BRIRARO.Connector;

@@ -11,7 +11,7 @@ namespace BRIRARO.Connector.Controls;
 internal sealed class TokenFlowChart : Control
 {
     private static readonly IPen Grid = new Pen(new SolidColorBrush(Color.Parse("#1A2B3F")));
-    private static readonly IPen Axis = new Pen(new SolidColorBrush(Color.Parse("#2A4562")));
+    private static readonly IPen Axis = new Pen(Ui.Line2);
 
     private double[] _values = Array.Empty<double>();
     public double Scale { get; private set; } = 10;
