@@ -1,3 +1,4 @@
+using LLMProxy2.Models;
 using System.IO.Compression;
 
 namespace LLMProxy2.Services;
@@ -45,7 +46,7 @@ public sealed class ModelProvisioningService
 
     /// <summary>True when no install is in flight and every expected file exists
     /// and is non-empty.</summary>
-    public static bool IsPresent(LLMProxy2.Models.ManifestModel m, string modelsDir)
+    public static bool IsPresent(ManifestModel m, string modelsDir)
     {
         // The installing marker counts as absent even when every file is already there, so a
         // half-finished install is never reported as present.
@@ -64,7 +65,7 @@ public sealed class ModelProvisioningService
     /// <summary>
     /// ExpectFiles takes precedence; Target is the fallback only when the list is null or empty.
     /// </summary>
-    private static List<string> CheckPaths(LLMProxy2.Models.ManifestModel m) =>
+    private static List<string> CheckPaths(ManifestModel m) =>
         m.ExpectFiles is { Count: > 0 } ? m.ExpectFiles
         : (string.IsNullOrEmpty(m.Target) ? new() : [m.Target]);
 
@@ -74,7 +75,7 @@ public sealed class ModelProvisioningService
          .Replace('\\', Path.DirectorySeparatorChar);
 
     public async Task<ProvisionResult> ProvisionAsync(
-        LLMProxy2.Models.ManifestModel m, string modelsDir, string tempDir,
+        ManifestModel m, string modelsDir, string tempDir,
         IProgress<(long Received, long Total)>? progress, CancellationToken ct)
     {
         try
@@ -100,7 +101,7 @@ public sealed class ModelProvisioningService
                 ModelPlacement.Within(modelsDir, p);
             Directory.CreateDirectory(modelsDir);
 
-            // A7 resolver-lock: serializes concurrent installers of the same model.
+            // Resolver lock: serializes concurrent installers of the same model.
             using var lockF = new FileStream(
                 Path.Combine(modelsDir, ".briraro-" + m.Id + ".lock"), FileMode.OpenOrCreate,
                 FileAccess.ReadWrite, FileShare.None);
@@ -231,7 +232,7 @@ public sealed class ModelProvisioningService
     /// angle, and that the partial file is kept so a retry resumes rather than
     /// restarting — so an operator reading the log knows it is recoverable.</summary>
     internal static string ConnectionFailureMessage(
-        LLMProxy2.Models.ManifestModel m, Exception ex)
+        ManifestModel m, Exception ex)
     {
         string host = "";
         // A URL with no explicit port still yields the scheme default, e.g. "host:443" for https.
@@ -248,7 +249,7 @@ public sealed class ModelProvisioningService
 
     /// <summary>Names the model and the concrete drive/path and why the failure
     /// happened, with one actionable instruction.</summary>
-    internal static string DiskSpaceMessage(LLMProxy2.Models.ManifestModel m, string tempDir, Exception ex)
+    internal static string DiskSpaceMessage(ManifestModel m, string tempDir, Exception ex)
     {
         string name = string.IsNullOrWhiteSpace(m.DisplayName) ? m.Id : m.DisplayName;
         string drive = "";
