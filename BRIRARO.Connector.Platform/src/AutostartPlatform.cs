@@ -1,7 +1,5 @@
 namespace BRIRARO.Connector.Platform;
 
-using System.Runtime.Versioning;
-
 public enum AutostartPlatform { Windows, Linux, MacOS }
 
 /// <summary>

@@ -117,7 +117,17 @@ public sealed class ConnectorAutostart : IAutostart
         var tmp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
         // Owner-only mode is set before any bytes go in, and data is flushed to disk before the
         // move.
-        try { using (var s = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) { if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(tmp, UnixFileMode.UserRead | UnixFileMode.UserWrite); var bytes = new UTF8Encoding(false).GetBytes(content); s.Write(bytes); s.Flush(true); } File.Move(tmp, path, true); }
+        try
+        {
+            using (var s = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            {
+                if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(tmp, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+                var bytes = new UTF8Encoding(false).GetBytes(content);
+                s.Write(bytes);
+                s.Flush(true);
+            }
+            File.Move(tmp, path, true);
+        }
         finally { if (File.Exists(tmp)) File.Delete(tmp); }
     }
     [SupportedOSPlatform("windows")] private sealed class WindowsRunEntry : IConnectorAutostartRegistry

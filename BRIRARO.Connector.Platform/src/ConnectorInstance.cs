@@ -64,6 +64,9 @@ public sealed class ConnectorInstance : IDisposable
     {
         // The listener is stopped before the lock is released, so a new primary never overlaps a
         // running pipe server.
-        _lifetime.Cancel(); _listener?.GetAwaiter().GetResult(); _lock?.Dispose(); _lifetime.Dispose();
+        _lifetime.Cancel();
+        _listener?.GetAwaiter().GetResult();
+        _lock?.Dispose();
+        _lifetime.Dispose();
     }
 }
