@@ -22,7 +22,7 @@ public enum WatchdogStatus
 /// </summary>
 public sealed class WatchdogConditionResult
 {
-    /// <summary>Stable condition id, one of <see cref="LlmProxyConstants.WatchdogConditionKeys"/>.</summary>
+    /// <summary>Stable condition id, one of disk, clock, process, gpu_temp, vram, ram and backend_loaded (see <see cref="WatchdogChecks"/>).</summary>
     public string Key { get; init; } = string.Empty;
 
     /// <summary>German display label (UI-facing).</summary>
