@@ -1,5 +1,4 @@
 using BRIRARO.Connector.Platform;
-using BRIRARO.Connector;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
