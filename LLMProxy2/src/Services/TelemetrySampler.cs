@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using LLMProxy2.Abstractions;
 using LLMProxy2.Models;
-using LLMProxy2.Services;
 
 namespace LLMProxy2.Services;
 
